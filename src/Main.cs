@@ -18,7 +18,6 @@ namespace GalraRo.MonitorIntegracaoWMS
     using Serilog.Core;
     using GalraRo.MonitorIntegracaoWMS.Enums;
 
-    using static GalraRo.MonitorIntegracaoWMS.Comum.Enumeration;
 
     /// <summary>
     /// Windows service that checks the database, signs in to the web API and runs one worker thread
@@ -391,6 +390,7 @@ namespace GalraRo.MonitorIntegracaoWMS
             }
             if (_rodarClasseProduto || _rodarTodasThreads)
             {
+                Log.Information("Thread classe produto ativada");
                 _workerThreadClasseProduto = new System.Threading.Thread(() => DoWork("classe produto", "ClasseProduto", "ClasseProdutoJob")) { CurrentCulture = culture, CurrentUICulture = culture };
                 _workerThreadClasseProduto.Start();
             }
@@ -597,6 +597,10 @@ namespace GalraRo.MonitorIntegracaoWMS
             if (_rodarControleIntegracao || _rodarTodasThreads)
             {
                 _workerThreadControleIntegracao?.Join();
+            }
+            if (_rodarClasseProduto || _rodarTodasThreads)
+            {
+                _workerThreadClasseProduto?.Join();
             }
             if (_rodarTipoOperacao || _rodarTodasThreads)
             {

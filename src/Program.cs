@@ -108,6 +108,7 @@ namespace GalraRo.MonitorIntegracaoWMS
                             break;
                         case "CLP":
                             flgClp = true;
+                            flgRodarTodas = false;
                             break;
                         case "DCE":
                             flgDce = true;

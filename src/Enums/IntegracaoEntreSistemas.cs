@@ -21,7 +21,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Enums
         PendenteEnvio = 38618,
         Enviado = 38619,
         ProcessadoComSucesso = 38620,
-        ProcessadoComErro = 38621
+        ProcessadoComErro = 38621,
+        Processado = ProcessadoComSucesso
     }
     
     public enum TipoIntegracaoSistema
@@ -35,7 +36,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Enums
         Tray_Varejo = 39338,
         Ideris = 39598,
         REST_GalraRo = 39664,
-        Integrador_de_Terceiros = 39779
+        Integrador_de_Terceiros = 39779,
+        WmsInovatech = Wms
     }
 
     /// <summary>
@@ -64,7 +66,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Enums
         ConfirmacaoSeparacaoPedidoVenda = 38654,
         ConferenciaNotaSaida = 38653,
         ConferenciaPedidoVenda = 38652,
-        ConferenciaEntrada = 38650
+        ConferenciaEntrada = 38650,
+        DocumentoEntradaIncluido = RegistroDocumentoEntrada,
+        MondagemExcluida = CancelamentoPedido,
+        PedidoVendaAguardandoFaturamento = RetornoNotaVenda
     }
 
     /// <summary>

@@ -16,6 +16,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Enums
         [Description("ME")]
         ProcessadoComErroMU = 3,
         [Description("MP")]
-        ProcessadoMU = 4
+        ProcessadoMU = 4,
+        [Description("ER")]
+        Erro = ProcessadoComErroWMS
     }
 }

@@ -2,7 +2,6 @@ using Dapper;
 using GalraRo.MonitorIntegracaoWMS.Entities;
 using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
-using GalraRo.MonitorIntegracaoWMS.Interfaces;
 using GalraRo.MonitorIntegracaoWMS.Models;
 using Serilog;
 using System;

@@ -3,8 +3,6 @@ using GalraRo.MonitorIntegracaoWMS.Constants;
 using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 using GalraRo.MonitorIntegracaoWMS.Models;
-using GalraRo.MonitorIntegracaoWMS.Persistence;
-using GalraRo.MonitorIntegracaoWMS.Persistence.DAO;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -532,15 +532,15 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 // errors under the packaging entity. The counter, correlation and payload are
                 // always sent empty or zero.
                 ControleIntegracaoWriter.Save(
-                        programa: (int)Funcionalidades.IntegracaoProduto,
-                        chavePrimaria: chavePrimaria,
-                        chavePrimariaRelacionada: chavePrimariaRelacionada,
-                        entidade: erroProduto ? (int)IntegracaoCodigoEntidade.UnidadeMedida : (int)IntegracaoCodigoEntidade.Embalagem,
-                        operacao: (int)Operacao.Integracao,
-                        contador: 0,
-                        descricaoErro: descricaoErro,
-                        correlacao: "",
-                        payload: "");
+                        (int)Funcionalidades.IntegracaoProduto,
+                        chavePrimaria,
+                        chavePrimariaRelacionada,
+                        erroProduto ? (int)IntegracaoCodigoEntidade.UnidadeMedida : (int)IntegracaoCodigoEntidade.Embalagem,
+                        (int)Operacao.Integracao,
+                        0,
+                        descricaoErro,
+                        "",
+                        "");
             }
             catch (Exception ex)
             {

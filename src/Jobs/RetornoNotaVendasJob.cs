@@ -240,7 +240,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             RNV_COD_DEPOSITANTE_ERP = string.Empty
                         });
 
-                        ControleIntegracaoWriter.Save(38604, data.NumeroOrdem.ToString(), data.NumeroNota, 38656, 38619, 0);
+                        ControleIntegracaoWriter.Save(38604, data.NumeroOrdem.ToString(), data.NumeroNota, 38656, 38619, 0, "");
                     }
                 }
                 catch (Exception ex)

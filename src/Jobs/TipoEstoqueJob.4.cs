@@ -8,7 +8,7 @@ using GalraRo.MonitorIntegracaoWMS.Helpers;
 
 namespace GalraRo.MonitorIntegracaoWMS.Jobs
 {
-    public class TipoEstoqueJob : IJob<TipoEstoqueViewModel>
+    public partial class TipoEstoqueJob : IJob<TipoEstoqueViewModel>
     {
         private static void ExportarErrosTipoEstoque()
         {

@@ -1,5 +1,4 @@
 using GalraRo.MonitorIntegracaoWMS.Models;
-using GalraRo.MonitorIntegracaoWMS.Util;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
