@@ -206,7 +206,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     DPCE_CNPJ_FORNECEDOR = doc.CnpjCpfFornecedor != null ? doc.CnpjCpfFornecedor : doc.CpfCnpjCliente,
                                     DPCE_DESCRICAO_FORNECEDOR = descricaoFornecedor,
                                     STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString(),
-                                    DPCE_CHAVE_ACESSO = doc.ChaveNFe,
+                                    DPCE_CHAVE_ACESSO = doc.ChaveNFe ?? string.Empty,
                                     DPCE_MOD_DOC = modeloDoc,
                                     DPCE_COD_DEPOSITO_ERP = versaoBoxInovatec ? null : string.Empty,
                                     DPCE_COD_DEPOSITANTE_ERP = (string)doc.OidFilial.ToString(),
