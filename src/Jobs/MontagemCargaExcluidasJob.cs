@@ -140,11 +140,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 FROM TB_WMSINTERF_DOC_SAIDA 
                 WHERE DPCS_TIPO_DOCUMENTO = 'P' 
                     AND DPCS_REFERENCIA = @DPCS_REFERENCIA
-                    AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO", new { DPCS_REFERENCIA = numeroDocumento, DPCS_NUM_DOCUMENTO = montagemCargaExcluida.Carga });
+                    AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO", new { DPCS_REFERENCIA = montagemCargaExcluida.Carga, DPCS_NUM_DOCUMENTO = numeroDocumento });
 
                         Log.Error($"x-sqlSelectDocumento - {JsonConvert.SerializeObject(sqlSelectDocumento)}");
 
-                        // No output document matches this reference and load, so nothing is
+                        // No output document matches this order and load, so nothing is
                         // written and no ERP log entry is saved for this item. It will be tried
                         // again whenever the API returns it.
                         if (sqlSelectDocumento != null && !string.IsNullOrWhiteSpace(sqlSelectDocumento.DPCS_NUM_DOCUMENTO))

@@ -194,10 +194,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             nroPedido = nroPedido.Trim().PadLeft(10, '0');
                         }
 
-                        // Matches on reference equal to the order number and document number equal
-                        // to the load. In BOX mode the order number is padded first, so it must
-                        // match the stored format.
-                        var pedidoEncontrado = conn.QueryFirstOrDefault("SELECT DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO \r\n                FROM TB_WMSINTERF_DOC_SAIDA \r\n                WHERE DPCS_TIPO_DOCUMENTO = 'P' \r\n                    AND DPCS_REFERENCIA = @DPCS_REFERENCIA\r\n                    AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO", new { DPCS_REFERENCIA = nroPedido, DPCS_NUM_DOCUMENTO = nroCarga.ToString().TrimEnd() });
+                        // Matches on document number equal to the order number and reference equal
+                        // to the load, as ConferenciaSaidaJob writes them. In BOX mode the order
+                        // number is padded first, so it must match the stored format.
+                        var pedidoEncontrado = conn.QueryFirstOrDefault("SELECT DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO \r\n                FROM TB_WMSINTERF_DOC_SAIDA \r\n                WHERE DPCS_TIPO_DOCUMENTO = 'P' \r\n                    AND DPCS_REFERENCIA = @DPCS_REFERENCIA\r\n                    AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO", new { DPCS_REFERENCIA = nroCarga.ToString().TrimEnd(), DPCS_NUM_DOCUMENTO = nroPedido });
 
                         var encontrouPedido = pedidoEncontrado != null && !String.IsNullOrWhiteSpace(pedidoEncontrado.DPCS_NUM_DOCUMENTO);
 
