@@ -260,6 +260,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // one bad record does not stop the rest.
                             try
                             {
+                                // Reset first so that, for this product, the catch block can tell
+                                // a failure before the product row was written from one after it.
+                                gravouProduto = false;
                                 var codigoClasse = 0;
                                 Log.Information($"ProdutoFilialEstoqueJob - Novo Produto - {JsonConvert.SerializeObject(produto)}");
                                 string codigoUm = produto.Produto.OidUnidade1.ToString();
@@ -337,11 +340,6 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 };
 
                                 Log.Information($"ProdutoFilialEstoqueJob - Gravando: {JsonConvert.SerializeObject(arrayProduto)}");
-
-                                // Reset before the insert so that, for this product, the catch
-                                // block can tell a failure before the product row was written from
-                                // one after it.
-                                gravouProduto = false;
 
                                 Log.Information($"ProdutoFilialEstoqueJob - 11");
                                 gravouProduto = conexao.Execute(_sqlInsertProduto, arrayProduto) != 0;
