@@ -135,7 +135,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     {
                         // Any existing row is deleted before the insert, so each class ends up as
                         // a single row.
-                        conn.Execute("DELETE FROM TB_WMSINTERF_CLASSE_PRODUTO WHERE (CP_CODIGO = @idClasse)", new { idClasse = classeProduto.Id });
+                        conn.Execute("DELETE FROM TB_WMSINTERF_CLASSE_PRODUTO WHERE (CP_CODIGO = @idClasse)", new { idClasse = classeProduto.Codigo.Trim() });
                         // Each row is inserted as not yet processed by the warehouse, with an
                         // empty error description.
                         conn.Execute(@"INSERT INTO TB_WMSINTERF_CLASSE_PRODUTO (CP_CODIGO, CP_DESCRICAO, STATUS, DESC_ERRO, COD_ERP)
