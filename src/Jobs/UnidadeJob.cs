@@ -325,7 +325,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         {
             ResponseViewModel<bool> respostaControle = ControleIntegracaoWriter.Save(38604,
                                     unidade.COD_ERP,
-                                    operacaoIntegracaoSistema == OperacaoIntegracaoSistema.CadastroUnidadeMedida ? unidade.UM_COD_DEPOSITANTE_ERP : "",
+                                    operacaoIntegracaoSistema == OperacaoIntegracaoSistema.CadastroUnidadeMedida ? unidade.UM_COD_DEPOSITO_ERP : "",
                                     (int)operacaoIntegracaoSistema, 38621, 0,
                                     unidade.DESC_ERRO);
 
@@ -341,21 +341,21 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     case OperacaoIntegracaoSistema.CadastroUnidadeCarga:
                         con.Execute(@"UPDATE TB_WMSINTERF_UC
                                              SET STATUS = @STATUS
-                                             WHERE (UC_CODIGO = @UC_CODIGO)",
+                                             WHERE (COD_ERP = @COD_ERP)",
                             new
                             {
                                 STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(),
-                                UC_CODIGO = unidade.UC_CODIGO
+                                COD_ERP = unidade.COD_ERP
                             });
                         break;
                     case OperacaoIntegracaoSistema.CadastroUnidadeAcondicionamento:
                         con.Execute(@"UPDATE TB_WMSINTERF_UA
                                                         SET STATUS = @STATUS
-                                                        WHERE (UA_CODIGO = @UA_CODIGO)",
+                                                        WHERE (COD_ERP = @COD_ERP)",
                             new
                             {
                                 STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(),
-                                UA_CODIGO = unidade.UA_CODIGO
+                                COD_ERP = unidade.COD_ERP
                             });
                         break;
                     case OperacaoIntegracaoSistema.CadastroUnidadeMedida:

@@ -68,15 +68,20 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
             Ambiente.LimparTabelas("TB_WMSINTERF_UC", "TB_WMSINTERF_UA", "TB_WMSINTERF_UNIDADE_MEDIDA");
             using (var banco = Ambiente.Banco())
             {
-                banco.Execute("INSERT INTO TB_WMSINTERF_UC (UC_CODIGO, UC_DESCRICAO, STATUS, DESC_ERRO, COD_ERP) VALUES (0, @d, 'ER', @e, @c)", new { d = "PALETE", e = "UC recusada", c = "PL" });
-                banco.Execute("INSERT INTO TB_WMSINTERF_UA (UA_CODIGO, UA_DESCRICAO, STATUS, DESC_ERRO, COD_ERP) VALUES (0, @d, 'ER', @e, @c)", new { d = "PACOTE", e = "UA recusada", c = "PC" });
-                banco.Execute(@"INSERT INTO TB_WMSINTERF_UNIDADE_MEDIDA (UM_COD_DEPOSITO, UM_COD_DEPOSITANTE, UM_UNIDADE_MEDIDA, STATUS, DESC_ERRO, COD_ERP, UM_COD_DEPOSITANTE_ERP)
-                    VALUES (1, 1, @u, 'ER', @e, @c, '')", new { u = "KG", e = "UM recusada", c = "13" });
+                // Every UC and UA row has code 0, as the import writes them; pending rows beside the 'ER' ones stay pending.
+                banco.Execute("INSERT INTO TB_WMSINTERF_UC (UC_CODIGO, UC_DESCRICAO, STATUS, DESC_ERRO, COD_ERP) VALUES (0, @d, @s, @e, @c)",
+                    new[] { new { d = "PALETE", s = "ER", e = "UC recusada", c = "PL" }, new { d = "FARDO", s = "NP", e = "", c = "FD" } });
+                banco.Execute("INSERT INTO TB_WMSINTERF_UA (UA_CODIGO, UA_DESCRICAO, STATUS, DESC_ERRO, COD_ERP) VALUES (0, @d, @s, @e, @c)",
+                    new[] { new { d = "PACOTE", s = "ER", e = "UA recusada", c = "PC" }, new { d = "SACO", s = "ER", e = "UA aceita", c = "SC" }, new { d = "FARDO", s = "NP", e = "", c = "FD" } });
+                banco.Execute(@"INSERT INTO TB_WMSINTERF_UNIDADE_MEDIDA (UM_COD_DEPOSITO, UM_COD_DEPOSITANTE, UM_UNIDADE_MEDIDA, STATUS, DESC_ERRO, COD_ERP, UM_COD_DEPOSITO_ERP, UM_COD_DEPOSITANTE_ERP)
+                    VALUES (1, 1, @u, 'ER', @e, @c, '7', '')", new { u = "KG", e = "UM recusada", c = "13" });
             }
             UnidadeJob.Execute();
 
-            Assert.Equal(new[] { "PL  38606 38621 UC recusada", "PC  38607 38621 UA recusada", "13  38605 38621 UM recusada" }, Gravados());
-            Assert.Equal(new[] { "ME", "ER", "ME" }, new[] { "UC", "UA", "UNIDADE_MEDIDA" }.Select(t => Linhas(t, "STATUS").Single()));
+            Assert.Equal(new[] { "PL  38606 38621 UC recusada", "PC  38607 38621 UA recusada", "SC  38607 38621 UA aceita", "13 7 38605 38621 UM recusada" }, Gravados());
+            Assert.Equal(new[] { "FD NP", "PL ME" }, Linhas("UC", "COD_ERP, STATUS"));
+            Assert.Equal(new[] { "FD NP", "PC ER", "SC ME" }, Linhas("UA", "COD_ERP, STATUS"));
+            Assert.Equal("ME", Linhas("UNIDADE_MEDIDA", "STATUS").Single());
         }
     }
 }
