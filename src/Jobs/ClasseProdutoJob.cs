@@ -170,6 +170,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 var classeProduto = conn.Query(@"SELECT COD_ERP, DESC_ERRO
                                                FROM TB_WMSINTERF_CLASSE_PRODUTO
                                                WHERE (STATUS = 'ER')");
+                var naoReportados = new List<string>();
 
                 foreach (var registro in classeProduto)
                 {
@@ -182,13 +183,14 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     catch
                     {
                         Log.Error("Ocorreu erro ao reportar erro de importação de classe de produto: " + registro.COD_ERP + " - Erro: " + registro.DESC_ERRO);
+                        naoReportados.Add(registro.COD_ERP);
                     }
                 }
 
-                // marca os dados com erro como Processados
+                // marca os dados com erro como Processados, menos os que não foram reportados
                 conn.Execute(@"UPDATE TB_WMSINTERF_CLASSE_PRODUTO
                                      SET STATUS = 'ME'
-                                     WHERE (STATUS = 'ER')");
+                                     WHERE (STATUS = 'ER') AND (COD_ERP NOT IN @naoReportados)", new { naoReportados });
             }
         }
     }

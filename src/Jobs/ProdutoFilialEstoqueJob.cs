@@ -485,7 +485,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         foreach (var embalagem in embalagensComErros)
                         {
                             // Envio erro para o controle de integração
-                            EnviarErroControleIntegracao(embalagem.EMBA_COD_PRODUTO, embalagem.EMBA_COD_UC_ERP, !string.IsNullOrEmpty(embalagem.DESC_ERRO) ? embalagem.DESC_ERRO : "", true);
+                            EnviarErroControleIntegracao(embalagem.EMBA_COD_PRODUTO, embalagem.EMBA_COD_UC_ERP, !string.IsNullOrEmpty(embalagem.DESC_ERRO) ? embalagem.DESC_ERRO : "", false);
 
                             // Marca o registro da tabela temporária de integração como erro já enviado
                             conexao.Execute(sqlUpdateEmbalagem, new

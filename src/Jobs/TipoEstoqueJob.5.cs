@@ -44,10 +44,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         codigoDepositoMu = Main.Integracao.GetCodigoMu(Instalacao.BOX_MU, Depositante.BOX_ESTOQUES, estoquedisponiveis.DadoAdicionalCompleto, (int)MU_CodigoDepositante.BOX_MU);
                         depositanteBox = Main.Integracao.GetCodigoParceiro(Instalacao.BOX_MU, Depositante.BOX_ESTOQUES, codigoDepositoMu);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // A stock type whose codes cannot be resolved is skipped without a log
-                        // entry or a control record.
+                        // A stock type whose codes cannot be resolved is logged and skipped; a
+                        // DE/PARA miss is also recorded in integration control by the lookup.
+                        Serilog.Log.Error("Ocorreu erro ao obter o depositante do tipo de estoque: " + estoquedisponiveis.Codigo + " - Erro: " + ex.Message);
                         continue;
                     }
 
@@ -73,13 +74,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             bool inserir = true;
                             if (depositanteCliente != null)
                             {
-                                // Trailing spaces are trimmed before comparing the codes. Here
-                                // COD_ERP is compared untrimmed, unlike the depot branch.
+                                // Trailing spaces are trimmed before comparing the codes, as in
+                                // the depot branch.
                                 if (depositanteCliente.TED_DEPOSITO == 1 &&
                                     depositanteCliente.TED_DEPOSITANTE?.ToString() == depositanteBox?.TrimEnd() &&
                                     depositanteCliente.TED_CODIGO == depositanteCodigoTedCodigo &&
                                     depositanteCliente.TED_COD_DEPOSITANTE_ERP?.TrimEnd() == depositanteStrCliente?.TrimEnd() &&
-                                    depositanteCliente.COD_ERP == estoquedisponiveis.Codigo)
+                                    depositanteCliente.COD_ERP?.TrimEnd() == estoquedisponiveis.Codigo?.TrimEnd())
                                 {
                                     // An identical row is already there, so nothing is written and
                                     // the counter value is used up without a row.
