@@ -155,8 +155,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             codigoDocumento = codigoDocumento.Trim().PadLeft(10, '0');
 
                         // This is the highest series already used by this document number in any
-                        // load. It is the starting point for the accumulator.
-                        var numeroRemessaAcumulada = ObterNumeroRemessaAtual(codigoDocumento);
+                        // load, stored or given to an earlier load of this run. It is the starting
+                        // point for the accumulator.
+                        var numeroRemessaAcumulada = Math.Max(ObterNumeroRemessaAtual(codigoDocumento), documentosSaidaAguardandoConferencia.Where(d => d.NumeroDocumento == codigoDocumento).Select(d => int.Parse(d.SerieDocumento)).DefaultIfEmpty().Max());
 
                         // The delivery type is taken from the first item of this order. If no item
                         // has one, the value is null and ObterTipoSaidaPedido maps it to "?" for
@@ -190,9 +191,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         novoPedido.TipoSaida = ObterTipoSaidaPedido(pedido.TipoOperacao, tipoEntrega, carga.NumeroCarga);
                         novoPedido.ReferenciaDocumento = carga.NumeroCarga;// numero carga
                         novoPedido.DataEmissao = pedido.DataCriacao;
-                        // The weight is summed over every item of the load, not only the items of
-                        // this order. For example, items of 2 kg × 3 and 5 kg × 1 give 11.
-                        novoPedido.Peso = carga.Itens.Sum(p => p.Peso * p.Quantidade);
+                        // The weight is summed over the items of this order. For example, items of
+                        // 2 kg × 3 and 5 kg × 1 give 11.
+                        novoPedido.Peso = carga.Itens.Where(p => p.NumeroPedido == pedido.Numero).Sum(p => p.Peso * p.Quantidade);
                         novoPedido.ValorTotal = pedido.Valor;
                         novoPedido.CpfCnpjCliente = pedido.CpfCnpj;
                         novoPedido.NomeCliente = pedido.Nome;
@@ -206,8 +207,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         novoPedido.MunicipioCliente = pedido.EnderecoEntrega?.NomeCidade ?? string.Empty;
                         novoPedido.ComplementoCliente = pedido.EnderecoEntrega?.Complemento ?? string.Empty;
                         novoPedido.InscricaoEstadualCliente = pedido.InscricaoEstadual;
-                        // This field is not given a null default. Its length is checked when the
-                        // header is written, so a null value fails that document there.
+                        // This field is not given a null default. Its length is checked only when
+                        // it has a value, so a missing phone is stored as NULL.
                         novoPedido.TelefoneCliente = pedido.Telefone;
                         novoPedido.ContatoCliente = pedido.Contato;
                         novoPedido.InscricaoSuframaCliente = pedido.InscricaoSuframa;
@@ -365,10 +366,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             @"UPDATE TB_WMSINTERF_DOC_SAIDA SET
 	                DPCS_COD_DEPOSITO = @DPCS_COD_DEPOSITO, DPCS_COD_DEPOSITANTE = @DPCS_COD_DEPOSITANTE, DPCS_SERIE_DOCUMENTO = @DPCS_SERIE_DOCUMENTO, 
 	                DPCS_TIPO_DOCUMENTO = @DPCS_TIPO_DOCUMENTO, DPCS_REFERENCIA = @DPCS_REFERENCIA, DPCS_DATA_EMISSAO = @DPCS_DATA_EMISSAO, 
-                    DPCS_PESO = @DPCS_PESO, DPCS_VALOR = @DPCS_VALOR, DPCS_CNPJ_CLIENTE = @DPCS_CNPJ_CLIENTE, DPCS_DESCRICAO_CLIENTE = @DPCS_DESCRICAO_CLIENTE,
-                    DPCS_ENDERECO_CLIENTE = @DPCS_ENDERECO_CLIENTE, DPCS_CEP_CLIENTE = @DPCS_CEP_CLIENTE, DPCS_BAIRRO_CLIENTE = @DPCS_BAIRRO_CLIENTE,
-                    DPCS_MUNICIPIO_CLIENTE = @DPCS_MUNICIPIO_CLIENTE, DPCS_NUMERO_CLIENTE = @DPCS_NUMERO_CLIENTE, 
-	                DPCS_COMPLEMENTO_CLIENTE = @DPCS_COMPLEMENTO_CLIENTE, DPCS_IE_CLIENTE = @DPCS_IE_CLIENTE, DPCS_FONE_CLIENTE = @DPCS_FONE_CLIENTE, 
+                    DPCS_PESO = @DPCS_PESO, DPCS_VALOR = @DPCS_VALOR, DPCS_CNPJ_CLIENTE = LEFT(@DPCS_CNPJ_CLIENTE,18), DPCS_DESCRICAO_CLIENTE = LEFT(@DPCS_DESCRICAO_CLIENTE,100),
+                    DPCS_ENDERECO_CLIENTE = LEFT(@DPCS_ENDERECO_CLIENTE,40), DPCS_CEP_CLIENTE = LEFT(@DPCS_CEP_CLIENTE,8), DPCS_BAIRRO_CLIENTE = @DPCS_BAIRRO_CLIENTE,
+                    DPCS_MUNICIPIO_CLIENTE = @DPCS_MUNICIPIO_CLIENTE, DPCS_NUMERO_CLIENTE = LEFT(@DPCS_NUMERO_CLIENTE,10), 
+	                DPCS_COMPLEMENTO_CLIENTE = LEFT(@DPCS_COMPLEMENTO_CLIENTE,50), DPCS_IE_CLIENTE = @DPCS_IE_CLIENTE, DPCS_FONE_CLIENTE = @DPCS_FONE_CLIENTE, 
                     DPCS_CONTATO_CLIENTE = @DPCS_CONTATO_CLIENTE, DPCS_IS_CLIENTE = @DPCS_IS_CLIENTE, DPCS_CNPJ_TRANSPORTADOR = @DPCS_CNPJ_TRANSPORTADOR,  
                     DPCS_DESC_TRANSPORTADOR = @DPCS_DESC_TRANSPORTADOR, STATUS = @STATUS, DESC_ERRO = @DESC_ERRO, DPCS_MOD_DOC = @DPCS_MOD_DOC,  
 	                DPCS_COD_DEPOSITO_ERP = @DPCS_COD_DEPOSITO_ERP, DPCS_COD_DEPOSITANTE_ERP = @DPCS_COD_DEPOSITANTE_ERP, DPCS_CANAIS_VENDA = @DPCS_CANAIS_VENDA, DPCS_TIPO_SAIDA = @DPCS_TIPO_SAIDA,
@@ -394,9 +395,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     @DPCS_COD_DEPOSITO_ERP, @DPCS_COD_DEPOSITANTE_ERP, @DPCS_CANAIS_VENDA, @DPCS_TIPO_SAIDA, null, @DPCS_REF_DOCUMENTO, 
                     null, null)";
 
-                            // The insert truncates the text columns with LEFT, but the UPDATE does
-                            // not. District and city are cut here as well so that both paths store
-                            // the same lengths.
+                            // Both the insert and the UPDATE truncate the text columns with LEFT.
+                            // District and city are cut here as well.
                             var novoRegistroCapaDocumento = new
                             {
                                 DPCS_COD_DEPOSITO = dado.CodigoDeposito,
@@ -418,7 +418,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 DPCS_NUMERO_CLIENTE = dado.NumeroCliente,
                                 DPCS_COMPLEMENTO_CLIENTE = dado.ComplementoCliente,
                                 DPCS_IE_CLIENTE = dado.InscricaoEstadualCliente,
-                                DPCS_FONE_CLIENTE = dado.TelefoneCliente.Trim().Length > 15 ? dado.TelefoneCliente.Substring(0, 15) : dado.TelefoneCliente,
+                                DPCS_FONE_CLIENTE = dado.TelefoneCliente?.Trim().Length > 15 ? dado.TelefoneCliente.Substring(0, 15) : dado.TelefoneCliente,
                                 DPCS_CONTATO_CLIENTE = dado.ContatoCliente,
                                 DPCS_IS_CLIENTE = dado.InscricaoSuframaCliente,
                                 DPCS_COD_TRANSPORTADOR = 0,
@@ -437,8 +437,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                             Serilog.Log.Information($"Conferencia Saida ImportarDadosTabelaIntegracao  - sqlCapa={sqlICapa}-dados={novoRegistroCapaDocumento}");
 
-                            // The header is written before the items. Items are matched only by
-                            // document and reference, so a header failure aborts the document
+                            // The header is written before the items. Items are matched by
+                            // document, series and reference, so a header failure aborts the document
                             // before any item is written.
                             connection.Execute(sqlICapa, novoRegistroCapaDocumento, dbContextTransaction);
 
@@ -455,8 +455,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     foreach (var lote in item.Lotes)
                                     {
                                         // The lookup uses the item code as the reference and
-                                        // includes the series. The UPDATE below leaves the series
-                                        // out of its WHERE clause.
+                                        // includes the series, as does the UPDATE below.
                                         var itemJaExiste = ConsultarItemDocumentoSaida(dado.NumeroDocumento, dado.SerieDocumento, item.CodigoItem, lote.LoteInterno);
 
                                         var sqlIItem = itemJaExiste ?
@@ -468,7 +467,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 	               DPIS_QTDE = @DPIS_QTDE, STATUS = @STATUS, DESC_ERRO = @DESC_ERRO, DPIS_MOD_DOC = @DPIS_MOD_DOC,
                    DPIS_COD_DEPOSITO_ERP = @DPIS_COD_DEPOSITO_ERP, DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO
                 WHERE 
-                   DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO AND DPIS_LOTE = @DPIS_LOTE"
+                   DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_SERIE_DOCUMENTO = @DPIS_SERIE_DOCUMENTO AND DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO AND DPIS_LOTE = @DPIS_LOTE"
                                         : $@"INSERT INTO TB_WMSINTERF_DOC_SAIDA_ITENS 
                     (DPIS_COD_DEPOSITO,DPIS_COD_DEPOSITANTE,DPIS_NUM_DOCUMENTO,DPIS_SERIE_DOCUMENTO,DPIS_REFERENCIA,DPIS_DATA_EMISSAO,DPIS_PESO_ITEM,
                     DPIS_VALOR_ITEM,DPIS_ICMS_ALIQUOTA,DPIS_COD_PRODUTO,DPIS_LOTE,DPIS_COD_TIPO_ESTOQUE,DPIS_COD_TIPO_ESTOQUE_ERP,DPIS_QTDE,STATUS,DESC_ERRO,
@@ -520,7 +519,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 	               DPIS_QTDE = @DPIS_QTDE, STATUS = @STATUS, DESC_ERRO = @DESC_ERRO, DPIS_MOD_DOC = @DPIS_MOD_DOC,
                    DPIS_COD_DEPOSITO_ERP = @DPIS_COD_DEPOSITO_ERP, DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO
                 WHERE 
-                   DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO AND DPIS_LOTE IS NULL" : 
+                   DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_SERIE_DOCUMENTO = @DPIS_SERIE_DOCUMENTO AND DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO AND DPIS_LOTE IS NULL" : 
                                     $@"INSERT INTO TB_WMSINTERF_DOC_SAIDA_ITENS 
                     (DPIS_COD_DEPOSITO,DPIS_COD_DEPOSITANTE,DPIS_NUM_DOCUMENTO,DPIS_SERIE_DOCUMENTO,DPIS_REFERENCIA,DPIS_DATA_EMISSAO,DPIS_PESO_ITEM,
                     DPIS_VALOR_ITEM,DPIS_ICMS_ALIQUOTA,DPIS_COD_PRODUTO,DPIS_COD_TIPO_ESTOQUE,DPIS_COD_TIPO_ESTOQUE_ERP,DPIS_QTDE,STATUS,DESC_ERRO,
@@ -724,12 +723,12 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                        });
 
                     connection.Query(@"DELETE FROM TB_WMSINTERF_DOC_SAIDA_ITENS 
-                    WHERE DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_SERIE_DOCUMENTO = @DPIS_SERIE_DOCUMENTO AND DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO",
+                    WHERE DPIS_NUM_DOCUMENTO = @DPIS_NUM_DOCUMENTO AND DPIS_SERIE_DOCUMENTO = @DPIS_SERIE_DOCUMENTO AND DPIS_REFERENCIA = @DPIS_REFERENCIA",
                        new
                        {
                            DPIS_NUM_DOCUMENTO = numeroDocumento.Trim(),
                            DPIS_SERIE_DOCUMENTO = serieDocumento.Trim(),
-                           DPIS_REF_DOCUMENTO = referenciaDocumento.ToString().Trim()
+                           DPIS_REFERENCIA = referenciaDocumento.ToString().Trim()
                        });
                 }
             }
@@ -755,6 +754,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         STATUS = ISNULL(@STATUS_PROCESSADO_MU, @STATUS_ERRO_MU)
                                     WHERE
                                         DPIS_REF_DOCUMENTO = @DPIS_REF_DOCUMENTO
+                                        AND DPIS_SERIE_DOCUMENTO = @DPIS_SERIE_DOCUMENTO
                                         AND ISNULL(DPIS_LOTE, '') = @DPIS_LOTE";
 
             try
@@ -774,14 +774,14 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                            STATUS_COM_ERRO = Enums.StatusTI.ProcessadoWMS.ToDescriptionString()
                        }).ToList();
 
-                    // Items are joined to headers by DPCS_REFERENCIA, which is the load number, so
-                    // each item gets the document type of a header in its load.
+                    // Items are joined to their own header by load number, document and series,
+                    // so each item row is read once, with its header's document type.
                     var dadosItens = connection.Query(@"SELECT 
                                             I.DPIS_REF_DOCUMENTO, I.DPIS_LOTE, I.DPIS_NUM_DOCUMENTO, I.DPIS_REFERENCIA,
                                             I.DPIS_SERIE_DOCUMENTO, I.DPIS_COD_PRODUTO, I.STATUS, I.DESC_ERRO, C.DPCS_TIPO_DOCUMENTO
                                         FROM
                                             TB_WMSINTERF_DOC_SAIDA_ITENS I (NOLOCK)
-                                            JOIN TB_WMSINTERF_DOC_SAIDA C (NOLOCK) ON C.DPCS_REFERENCIA = I.DPIS_REFERENCIA
+                                            JOIN TB_WMSINTERF_DOC_SAIDA C (NOLOCK) ON C.DPCS_REFERENCIA = I.DPIS_REFERENCIA AND C.DPCS_NUM_DOCUMENTO = I.DPIS_NUM_DOCUMENTO AND C.DPCS_SERIE_DOCUMENTO = I.DPIS_SERIE_DOCUMENTO
                                         WHERE 
                                             I.STATUS IN (@STATUS_PROCESSADO, @STATUS_COM_ERRO)",
                       new
@@ -802,19 +802,20 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         ControleIntegracaoWriter.Save(38604, item.DPCS_TIPO_DOCUMENTO.Trim().Equals(nameof(Enums.TipoSaidaEnum.P)) ? item.DPCS_REF_DOCUMENTO : string.Empty, string.Empty, codigoEquivalenteEntidadeTipoDocumento, Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? 38620 : 38621, 0, item.DESC_ERRO ?? string.Empty);
 
-                        // Every header with this reference is updated, across all documents of the
-                        // load.
+                        // Only this document's header in the load is updated.
                         connection.Execute(@"UPDATE 
                                             TB_WMSINTERF_DOC_SAIDA 
                                         SET 
                                             STATUS = ISNULL(@STATUS_PROCESSADO_MU, @STATUS_ERRO_MU)
                                         WHERE 
-                                            DPCS_REF_DOCUMENTO = @DPCS_REF_DOCUMENTO",
+                                            DPCS_REF_DOCUMENTO = @DPCS_REF_DOCUMENTO AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO AND DPCS_SERIE_DOCUMENTO = @DPCS_SERIE_DOCUMENTO",
                              new
                              {
                                  STATUS_PROCESSADO_MU = Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? Enums.StatusTI.ProcessadoMU.ToDescriptionString() : null,
                                  STATUS_ERRO_MU = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString().Equals(item.STATUS) ? Enums.StatusTI.ProcessadoComErroMU.ToDescriptionString() : null,
-                                 DPCS_REF_DOCUMENTO = item.DPCS_REF_DOCUMENTO.Trim()
+                                 DPCS_REF_DOCUMENTO = item.DPCS_REF_DOCUMENTO.Trim(),
+                                 DPCS_NUM_DOCUMENTO = item.DPCS_NUM_DOCUMENTO,
+                                 DPCS_SERIE_DOCUMENTO = item.DPCS_SERIE_DOCUMENTO
                              });
                     }
 
@@ -836,6 +837,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 STATUS_PROCESSADO_MU = Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? Enums.StatusTI.ProcessadoMU.ToDescriptionString() : null,
                                 STATUS_ERRO_MU = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString().Equals(item.STATUS) ? Enums.StatusTI.ProcessadoComErroMU.ToDescriptionString() : null,
                                 DPIS_REF_DOCUMENTO = item.DPIS_REF_DOCUMENTO,
+                                DPIS_SERIE_DOCUMENTO = item.DPIS_SERIE_DOCUMENTO,
                                 DPIS_LOTE = item.DPIS_LOTE != null ? item.DPIS_LOTE.ToString() : string.Empty
                             });
                     }
