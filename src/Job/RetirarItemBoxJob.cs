@@ -103,11 +103,11 @@ ORDER BY CS.CS_REF_DOCUMENTO ASC";
 
                         ControleIntegracaoWriter.Save(38604, dado.CS_REF_DOCUMENTO, "", 38654, 38621, 0, response.Error.UserMessage);
 
-                        // The status update filters by document only, so every item of the same
-                        // document is marked with this outcome, including ones not yet sent in
-                        // this run.
+                        // The status update filters by document and no separated quantity, so
+                        // every item of the same document is marked with this outcome, including
+                        // ones not yet sent in this run.
                         sqlConnection.Execute(@"UPDATE TB_WMSINTERF_CONF_SEPARACAO SET STATUS = @STATUS, DESC_ERRO = @DESC_ERRO
-                            WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO)", new
+                            WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO AND CS_QTDE_SEPARADA = 0)", new
                         {
                             STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(),
                             DESC_ERRO = response.Error.UserMessage,
@@ -118,12 +118,15 @@ ORDER BY CS.CS_REF_DOCUMENTO ASC";
                     {
                         ControleIntegracaoWriter.Save(38604, dado.CS_REF_DOCUMENTO, "", 38654, 38620, 0, "");
 
+                        // Only rows still pending are marked, so an item of the same document that
+                        // failed earlier in this run keeps its error.
                         sqlConnection.Execute(@"UPDATE TB_WMSINTERF_CONF_SEPARACAO
                             SET STATUS = @STATUS
-                            WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO)", new
+                            WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO AND CS_QTDE_SEPARADA = 0 AND STATUS = @STATUS_PENDENTE)", new
                         {
                             STATUS = StatusTI.ProcessadoMU.ToDescriptionString(),
-                            dado.CS_REF_DOCUMENTO
+                            dado.CS_REF_DOCUMENTO,
+                            STATUS_PENDENTE = StatusTI.NaoProcesadoWMS.ToDescriptionString()
                         });
                     }
                 }

@@ -152,15 +152,17 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
                         // failed update still leaves the log entry.
                         ControleIntegracaoWriter.Save(38604, dado.FS_REF_DOCUMENTO, "", 38654, 38621, 0, resposta.Error.UserMessage);
 
-                        // The update is keyed only by document, so every row of that document gets
-                        // this status, including rows skipped above.
+                        // The update is keyed by document, product and lot, so only this row gets
+                        // this status, not the other rows of the document.
                         con.Execute(@"UPDATE TB_WMSINTERF_FALTA_SALDO
                                                                 SET STATUS = @STATUS, DESC_ERRO = @DESC_ERRO
-                                                                WHERE (FS_REF_DOCUMENTO = @FS_REF_DOCUMENTO)", new
+                                                                WHERE (FS_REF_DOCUMENTO = @FS_REF_DOCUMENTO AND ISNULL(FS_COD_PRODUTO, '') = ISNULL(@FS_COD_PRODUTO, '') AND ISNULL(FS_LOTE, '') = ISNULL(@FS_LOTE, ''))", new
                         {
                             STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(),
                             DESC_ERRO = resposta.Error.UserMessage,
-                            FS_REF_DOCUMENTO = dado.FS_REF_DOCUMENTO
+                            FS_REF_DOCUMENTO = dado.FS_REF_DOCUMENTO,
+                            FS_COD_PRODUTO = dado.FS_COD_PRODUTO,
+                            FS_LOTE = dado.FS_LOTE
                         });
 
                         // Skips the success path so an error row is not then marked as processed.
@@ -171,10 +173,12 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
 
                     con.Execute(@"UPDATE TB_WMSINTERF_FALTA_SALDO
                                                                 SET STATUS = @STATUS
-                                                                WHERE (FS_REF_DOCUMENTO = @FS_REF_DOCUMENTO)", new
+                                                                WHERE (FS_REF_DOCUMENTO = @FS_REF_DOCUMENTO AND ISNULL(FS_COD_PRODUTO, '') = ISNULL(@FS_COD_PRODUTO, '') AND ISNULL(FS_LOTE, '') = ISNULL(@FS_LOTE, ''))", new
                     {
                         STATUS = StatusTI.ProcessadoMU.ToDescriptionString(),
-                        FS_REF_DOCUMENTO = dado.FS_REF_DOCUMENTO
+                        FS_REF_DOCUMENTO = dado.FS_REF_DOCUMENTO,
+                        FS_COD_PRODUTO = dado.FS_COD_PRODUTO,
+                        FS_LOTE = dado.FS_LOTE
                     });
                 }
             }

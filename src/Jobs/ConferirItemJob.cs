@@ -21,7 +21,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             lock (Main.SyncConferirItem)
             {
                 parametroEndPointObterPedidoAguardConferencia = Main.ParametroIntegracaoObterCache(38604, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
-                if (parametroEndPointObterPedidoAguardConferencia == string.Empty)
+                if (parametroEndPointObterPedidoAguardConferencia != string.Empty)
                     Log.Information("[Integração documento de saída] Nome do EndPoint para obter os pedidos aguardando conferência: [" + parametroEndPointObterPedidoAguardConferencia + "]");
 
                 if (parametroEndPointObterPedidoAguardConferencia == string.Empty)
@@ -96,29 +96,34 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     {
                         Log.Error("Conferir item: " + result.Error.UserMessage);
                         ControleIntegracaoWriter.Save(38604, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, 38654, 38621, 0, result.Error.UserMessage);
-                        // The update matches on reference only, so every grouped row sharing that
-                        // reference (other series or lots) is marked failed together.
+                        // The update matches this group's document, series and reference. Lot
+                        // groups of the same rows share them, so a failed lot marks them failed.
                         conn.Execute(@"UPDATE TB_WMSINTERF_CONF_SEPARACAO
                                                                 SET STATUS = @STATUS, DESC_ERRO = @DESC_ERRO
-                                                                WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO)", new
+                                                                WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO AND CS_NUM_DOCUMENTO = @CS_NUM_DOCUMENTO AND CS_SERIE_DOCUMENTO = @CS_SERIE_DOCUMENTO)", new
                         {
                             STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(),
                             DESC_ERRO = result.Error.UserMessage,
-                            CS_REF_DOCUMENTO = row.CS_REF_DOCUMENTO
+                            CS_REF_DOCUMENTO = row.CS_REF_DOCUMENTO,
+                            CS_NUM_DOCUMENTO = row.CS_NUM_DOCUMENTO,
+                            CS_SERIE_DOCUMENTO = row.CS_SERIE_DOCUMENTO
                         });
                         continue;
                     }
                     else
                         ControleIntegracaoWriter.Save(38604, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, 38654, 38620, 0, "");
 
-                    // Success likewise marks all rows with this reference as processed, including
-                    // lot groups that are still to be posted in this same loop.
+                    // Success marks the same group's rows as processed, but only those still
+                    // pending, so a row that a lot group marked failed keeps its error.
                     conn.Execute(@"UPDATE TB_WMSINTERF_CONF_SEPARACAO
                                                                 SET STATUS = @STATUS
-                                                                WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO)", new
+                                                                WHERE (CS_REF_DOCUMENTO = @CS_REF_DOCUMENTO AND CS_NUM_DOCUMENTO = @CS_NUM_DOCUMENTO AND CS_SERIE_DOCUMENTO = @CS_SERIE_DOCUMENTO AND STATUS = @STATUS_PENDENTE)", new
                     {
                         STATUS = StatusTI.ProcessadoMU.ToDescriptionString(),
-                        CS_REF_DOCUMENTO = row.CS_REF_DOCUMENTO
+                        CS_REF_DOCUMENTO = row.CS_REF_DOCUMENTO,
+                        CS_NUM_DOCUMENTO = row.CS_NUM_DOCUMENTO,
+                        CS_SERIE_DOCUMENTO = row.CS_SERIE_DOCUMENTO,
+                        STATUS_PENDENTE = StatusTI.NaoProcesadoWMS.ToDescriptionString()
                     });
                 }
             }
