@@ -21,13 +21,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
             this.ambiente = ambiente;
         }
 
-        private static object Item(int pedido, int codigo, string telefone = "11999990000", object[] lotes = null)
+        private static object Item(int pedido, int codigo, string telefone = "11999990000", object[] lotes = null, string rua = null)
         {
             return new
             {
                 NumeroPedido = pedido, CodigoItem = codigo, CodigoProduto = "P" + codigo, Preco = 10, Quantidade = 3, Peso = 2,
                 TipoEntrega = "Expedicao", Lotes = lotes ?? new object[0], FilialRetirada = new { Oid = 7 },
-                Pedido = new { Numero = pedido, TipoOperacao = "2", DataCriacao = "2025-05-10T00:00:00", Valor = 30, Telefone = telefone }
+                Pedido = new { Numero = pedido, TipoOperacao = "2", DataCriacao = "2025-05-10T00:00:00", Valor = 30, Telefone = telefone, EnderecoEntrega = rua == null ? null : new { Rua = rua } }
             };
         }
 
@@ -37,10 +37,19 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
         }
 
         /// <summary>
-        /// Writes the stand-in's data (DE/PARA: branch 7 = depositor "10", stock type "01"), empties
-        /// the three jobs' tables and runs StartUp.
+        /// Writes the stand-in's data, empties the three jobs' tables and runs StartUp.
         /// </summary>
         private void Preparar(object[] cargas, object excluidas = null, object autorizadas = null, object canceladas = null)
+        {
+            Dados(cargas, excluidas, autorizadas, canceladas);
+            Ambiente.LimparTabelas("TB_WMSINTERF_DOC_SAIDA", "TB_WMSINTERF_DOC_SAIDA_ITENS", "TB_WMSINTERF_SOL_CANCELAMENTO", "TB_WMSINTERF_NF_VENDA");
+            ambiente.Iniciar();
+        }
+
+        /// <summary>
+        /// Writes the stand-in's data (DE/PARA: branch 7 = depositor "10", stock type "01").
+        /// </summary>
+        private void Dados(object[] cargas, object excluidas = null, object autorizadas = null, object canceladas = null)
         {
             ambiente.Dados(new
             {
@@ -57,8 +66,6 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
                     ["notaFiscalSaida/canceladasPelaSefaz"] = canceladas ?? new object[0]
                 }
             });
-            Ambiente.LimparTabelas("TB_WMSINTERF_DOC_SAIDA", "TB_WMSINTERF_DOC_SAIDA_ITENS", "TB_WMSINTERF_SOL_CANCELAMENTO", "TB_WMSINTERF_NF_VENDA");
-            ambiente.Iniciar();
         }
 
         /// <summary>Load 501 with orders 12345 (one item) and 12346 (one item in lot L1).</summary>
@@ -85,31 +92,60 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
             Preparar(Carga501);
             ConferenciaSaidaJob.Execute();
 
-            Assert.Equal(new[] { "1|10|12345|1|P|501|501|E|NP|7", "1|10|12346|1|P|501|501|E|NP|7" },
-                Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_COD_DEPOSITO, DPCS_COD_DEPOSITANTE, DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO, DPCS_TIPO_DOCUMENTO, DPCS_REFERENCIA, DPCS_REF_DOCUMENTO, DPCS_TIPO_SAIDA, STATUS, DPCS_COD_DEPOSITO_ERP"));
+            Assert.Equal(new[] { "1|10|12345|1|P|501|501|E|NP|7|6", "1|10|12346|1|P|501|501|E|NP|7|6" },
+                Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_COD_DEPOSITO, DPCS_COD_DEPOSITANTE, DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO, DPCS_TIPO_DOCUMENTO, DPCS_REFERENCIA, DPCS_REF_DOCUMENTO, DPCS_TIPO_SAIDA, STATUS, DPCS_COD_DEPOSITO_ERP, DPCS_PESO"));
             Assert.Equal(new[] { "12345|501|900001||3|6|01|NP", "12346|501|900002|L1|3|6|01|NP" },
                 Linhas("TB_WMSINTERF_DOC_SAIDA_ITENS", "DPIS_NUM_DOCUMENTO, DPIS_REFERENCIA, DPIS_REF_DOCUMENTO, DPIS_LOTE, DPIS_QTDE, DPIS_PESO_ITEM, DPIS_COD_TIPO_ESTOQUE_ERP, STATUS"));
             Assert.Equal(new[] { "501||38619|", "501||38619|" }, Gravar());
         }
 
         [Fact]
-        public void ConferenciaSaida_DocumentoComFalhaEResultadoComErroDoWms_GravamErro()
+        public void ConferenciaSaida_PedidoSemTelefoneEResultadoComErroDoWms_SoNoSeuDocumento()
         {
-            // Order 12348 has no phone, so its document fails and is rolled back; 12347 is written.
+            // Order 12348 has no phone: its document is written all the same.
             Preparar(new object[] { new { NumeroCarga = 502, Itens = new[] { Item(12347, 900004), Item(12348, 900005, telefone: null) } } });
             ConferenciaSaidaJob.Execute();
 
-            Assert.Equal(new[] { "12347" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_NUM_DOCUMENTO"));
-            Assert.Equal(new[] { "502||38619|", "502||38621|Object reference not set to an instance of an object" }, Gravar());
+            Assert.Equal(new[] { "12347|11999990000", "12348|" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_NUM_DOCUMENTO, DPCS_FONE_CLIENTE"));
+            Assert.Equal(new[] { "502||38619|", "502||38619|" }, Gravar());
 
-            // The warehouse rejects the header: the next run reports it and moves it to ME.
+            // The warehouse rejects the header of 12348: the next run reports it and moves only that header to ME.
             using (var banco = Ambiente.Banco())
-                banco.Execute("UPDATE TB_WMSINTERF_DOC_SAIDA SET STATUS = @status, DESC_ERRO = @erro", new { status = "ER", erro = "Cliente bloqueado" });
+                banco.Execute("UPDATE TB_WMSINTERF_DOC_SAIDA SET STATUS = @status, DESC_ERRO = @erro WHERE DPCS_NUM_DOCUMENTO = '12348'", new { status = "ER", erro = "Cliente bloqueado" });
             ambiente.Dados(new { });
             ConferenciaSaidaJob.Execute();
 
-            Assert.Equal(new[] { "ME" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "STATUS"));
+            Assert.Equal(new[] { "12347|NP", "12348|ME" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_NUM_DOCUMENTO, STATUS"));
             Assert.Equal(new[] { "502||38621|Cliente bloqueado" }, Gravar());
+
+            // The load comes again with item 900006 in place of 900005: the rejected document is rebuilt without it.
+            Dados(new object[] { new { NumeroCarga = 502, Itens = new[] { Item(12347, 900004), Item(12348, 900006, telefone: null) } } });
+            ConferenciaSaidaJob.Execute();
+
+            Assert.Equal(new[] { "12347|NP", "12348|NP" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_NUM_DOCUMENTO, STATUS"));
+            Assert.Equal(new[] { "12347|900004", "12348|900006" }, Linhas("TB_WMSINTERF_DOC_SAIDA_ITENS", "DPIS_NUM_DOCUMENTO, DPIS_REF_DOCUMENTO"));
+        }
+
+        [Fact]
+        public void ConferenciaSaida_PedidoEmDuasCargas_UmaSeriePorCargaNasDuasExecucoes()
+        {
+            // Order 12345 is in loads 601 and 602 of the same answer, with a street of 45 characters.
+            var rua = new string('R', 45);
+            var lote = new object[] { new { Quantidade = 3, LoteInterno = "L1" } };
+            Preparar(new object[]
+            {
+                new { NumeroCarga = 601, Itens = new[] { Item(12345, 900001, rua: rua), Item(12345, 900003, lotes: lote, rua: rua) } },
+                new { NumeroCarga = 602, Itens = new[] { Item(12345, 900001, rua: rua), Item(12345, 900003, lotes: lote, rua: rua) } }
+            });
+
+            // The second run updates the rows written by the first.
+            for (var execucao = 0; execucao < 2; execucao++)
+            {
+                ConferenciaSaidaJob.Execute();
+                Assert.Equal(new[] { "12345|1|601|40", "12345|2|602|40" }, Linhas("TB_WMSINTERF_DOC_SAIDA", "DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO, DPCS_REFERENCIA, LENGTH(DPCS_ENDERECO_CLIENTE)"));
+                Assert.Equal(new[] { "1|601|900001|", "1|601|900003|L1", "2|602|900001|", "2|602|900003|L1" },
+                    Linhas("TB_WMSINTERF_DOC_SAIDA_ITENS", "DPIS_SERIE_DOCUMENTO, DPIS_REFERENCIA, DPIS_REF_DOCUMENTO, DPIS_LOTE"));
+            }
         }
 
         [Fact]
