@@ -127,7 +127,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
         }
 
         [Fact]
-        public void ConferenciaSaida_PedidoEmDuasCargas_UmaSeriePorCargaNasDuasExecucoes()
+        public void ConferenciaSaida_PedidoEmDuasCargas_CadaCargaComSuaSerieEResultado()
         {
             // Order 12345 is in loads 601 and 602 of the same answer, with a street of 45 characters.
             var rua = new string('R', 45);
@@ -146,6 +146,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
                 Assert.Equal(new[] { "1|601|900001|", "1|601|900003|L1", "2|602|900001|", "2|602|900003|L1" },
                     Linhas("TB_WMSINTERF_DOC_SAIDA_ITENS", "DPIS_SERIE_DOCUMENTO, DPIS_REFERENCIA, DPIS_REF_DOCUMENTO, DPIS_LOTE"));
             }
+
+            // The warehouse processes the items of load 602: the next run moves only those to MP.
+            using (var banco = Ambiente.Banco())
+                banco.Execute("UPDATE TB_WMSINTERF_DOC_SAIDA_ITENS SET STATUS = 'P' WHERE DPIS_REFERENCIA = '602'");
+            Dados(new object[0]);
+            ConferenciaSaidaJob.Execute();
+            Assert.Equal(new[] { "1|NP", "1|NP", "2|MP", "2|MP" }, Linhas("TB_WMSINTERF_DOC_SAIDA_ITENS", "DPIS_SERIE_DOCUMENTO, STATUS"));
         }
 
         [Fact]
