@@ -37,6 +37,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             throw new Exception("Serviço parado antes de finalizar o processo da thread batimento saldo.");
                         }
                     }
+                    // True while this run holds the row in ProcessadoWMS without a result; the
+                    // outer catch then marks it as failed instead of leaving it there unsent.
+                    bool reivindicado = false;
                     try
                     {
                         // Claims the row before any remote call, so a row is sent at most once per
@@ -47,6 +50,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         {
                             continue;
                         }
+                        reivindicado = true;
                         
                         // If the lookup throws, filial keeps this value and the check below
                         // throws. The row has already been flagged as an error by then.
@@ -61,11 +65,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             var erro = "Não foi possível obter o oid da filial com codigo integração [" + saldo.BS_COD_DEPOSITANTE?.ToString() + "]";
                             ControleIntegracaoWriter.Save(38604, filial.ToString(), saldo.BS_COD_TIPO_ESTOQUE_ERP?.ToString(), 38614, 38621, 0, erro);
                             AtualizarTabelaBatimentoSaldo(conn, StatusTI.ProcessadoComErroMU, StatusTI.ProcessadoWMS, erro, saldo);
+                            reivindicado = false;
                         }
 
                         // A lookup that returns without throwing but gives 7 or less also lands
-                        // here. In that case the row stays in the ProcessadoWMS status with no
-                        // error text.
+                        // here; the outer catch then marks the row as failed with this message.
                         if (filial <= 7)
                         {
                             throw new Exception("Não foi possível obter o oid da filial com codigo integração [" + saldo.BS_COD_DEPOSITANTE?.ToString() + "]");
@@ -90,7 +94,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         message.DataAtualizacao = saldo.DATA_ATUALIZ;
 
                         // .Result blocks this thread until the post completes. A transport
-                        // exception surfaces wrapped in an AggregateException and is only logged.
+                        // exception surfaces wrapped in an AggregateException, and the outer
+                        // catch marks the row as failed.
                         var resultPost = JsonHttpClient.PostAsync<object, ResponseViewModel<bool>>(new Uri(Main.EndPoint + "estoqueIntegracao/gravar?token=" + Main.Token.Token), message).Result;
                         // On success the row is left as ProcessadoWMS; no further update is made.
                         if (!resultPost.HasError)
@@ -107,6 +112,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         Log.Information(ex.Data?.ToString());
                         Log.Information(ex?.ToString());
                         Log.Information(ex.StackTrace?.ToString());
+                        if (reivindicado)
+                            AtualizarTabelaBatimentoSaldo(conn, StatusTI.ProcessadoComErroMU, StatusTI.ProcessadoWMS, ex.Message, saldo);
                     }
                 }
             }
@@ -152,10 +159,15 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             );
 
             // Rows are identified only by these key columns, so duplicates would all be updated
-            // together; this throw stops the caller from treating that as a single claim.
+            // together; this throw stops the caller from treating that as a single claim. A claim
+            // first marks the duplicates it took as failed with this message (that update matches
+            // them all too, so it is the one that throws), so they are not left unsent.
             if (resultado > 1)
             {
-                throw new Exception("Atualização da tabela [TB_WMSINTERF_BATIMENTO_SALDO] afetou mais de 1 linha. \n" + saldo + "\n");
+                var erro = "Atualização da tabela [TB_WMSINTERF_BATIMENTO_SALDO] afetou mais de 1 linha. \n" + saldo + "\n";
+                if (statusAlterar == StatusTI.ProcessadoWMS)
+                    AtualizarTabelaBatimentoSaldo(conexaoSql, StatusTI.ProcessadoComErroMU, statusAlterar, erro, saldo);
+                throw new Exception(erro);
             }
 
             if (resultado == 0)
