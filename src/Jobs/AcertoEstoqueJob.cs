@@ -133,18 +133,26 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
         public static int AtualizarTI(IDbConnection conexaoSql, StatusTI statusAlterar, StatusTI statusBuscar, string erroGravar, dynamic acerto, SqlTransaction transacao = null)
         {
-            // The update targets every row sharing deposit, depositor, product and lot that still
-            // has the searched status, so one grouped record marks all its source rows at once,
-            // even rows that differed in document or date.
+            // The update targets the rows that still have the searched status and match every
+            // grouped column of the record, so one grouped record marks exactly its source rows;
+            // a null column matches a null value.
             return conexaoSql.Execute(@"UPDATE TB_WMSINTERF_ACERTO_SALDO 
                                            SET STATUS = @StatusAlterar, DESC_ERRO = @ErroGravar
                                         WHERE STATUS = @StatusBuscar 
                                             AND AE_COD_DEPOSITO = @CodigoDeposito 
                                             AND AE_COD_DEPOSITANTE = @CodigoDepositante
                                             AND AE_PRODUTO = @CodigoProduto 
-                                            AND ISNULL(AE_LOTE, '') = @CodigoLote"
+                                            AND ISNULL(AE_LOTE, '') = @CodigoLote
+                                            AND ISNULL(AE_DOCUMENTO, '') = ISNULL(@Documento, '') AND ISNULL(AE_DATA_ACERTO, '') = ISNULL(@DataAcerto, '')
+                                            AND ISNULL(AE_COD_TIPO_ESTOQUE, '') = ISNULL(@TipoEstoque, '') AND ISNULL(AE_OBSERVACAO, '') = ISNULL(@Observacao, '')
+                                            AND ISNULL(AE_COD_TIPO_ACERTO, '') = ISNULL(@TipoAcerto, '') AND ISNULL(NUM_ACERTO, 0) = ISNULL(@NumAcerto, 0)
+                                            AND ISNULL(AE_COD_TIPO_ESTOQUE_ERP, '') = ISNULL(@TipoEstoqueErp, '') AND ISNULL(AE_COD_DEPOSITO_ERP, '') = ISNULL(@DepositoErp, '')
+                                            AND ISNULL(AE_COD_DEPOSITANTE_ERP, '') = ISNULL(@DepositanteErp, '') AND ISNULL(DESC_ERRO, '') = ISNULL(@DescErro, '')"
                 , new { StatusAlterar = statusAlterar.ToDescriptionString(), StatusBuscar = statusBuscar.ToDescriptionString(), CodigoDeposito = acerto.AE_COD_DEPOSITO.ToString(), CodigoDepositante = acerto.AE_COD_DEPOSITANTE.ToString(),
-                    CodigoProduto = acerto.AE_PRODUTO.ToString(), CodigoLote = acerto.AE_LOTE == null ? string.Empty : acerto.AE_LOTE.ToString(), ErroGravar = erroGravar }, transacao);
+                    CodigoProduto = acerto.AE_PRODUTO.ToString(), CodigoLote = acerto.AE_LOTE == null ? string.Empty : acerto.AE_LOTE.ToString(), ErroGravar = erroGravar,
+                    Documento = acerto.AE_DOCUMENTO?.ToString(), DataAcerto = acerto.AE_DATA_ACERTO?.ToString(), TipoEstoque = acerto.AE_COD_TIPO_ESTOQUE?.ToString(), Observacao = acerto.AE_OBSERVACAO?.ToString(),
+                    TipoAcerto = acerto.AE_COD_TIPO_ACERTO?.ToString(), NumAcerto = acerto.NUM_ACERTO, TipoEstoqueErp = acerto.AE_COD_TIPO_ESTOQUE_ERP?.ToString(),
+                    DepositoErp = acerto.AE_COD_DEPOSITO_ERP?.ToString(), DepositanteErp = acerto.AE_COD_DEPOSITANTE_ERP?.ToString(), DescErro = acerto.DESC_ERRO?.ToString() }, transacao);
         }
 
         /// <summary>
