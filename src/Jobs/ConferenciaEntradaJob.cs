@@ -142,7 +142,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         {
                                             ConferenciaEntradaJob.AtualizarTI(conexaoSql, Enums.StatusTI.ProcessadoComErroWMS, Enums.StatusTI.NaoProcesadoWMS, e.Message, conferencia);
                                         }
-                                        catch { }
+                                        catch (Exception e5)
+                                        {
+                                            Log.Error("5ª - Conferencia de entrada. Erro: " + e5.Message);
+                                        }
                                     }
 
                                     Log.Error("6ª - Conferencia de entrada. Erro: " + e.Message);
@@ -169,6 +172,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         /// <summary>
         /// Returns every pending row, grouped and ordered by document, invoice number and product.
         /// A null lot is read as an empty string so it matches the same rule used in AtualizarTI.
+        /// An item has one row per lot in the items table, so the join reads its distinct number
+        /// only, and each count is summed once.
         /// </summary>
         public static dynamic BuscarDadosTI(System.Data.IDbConnection conexaoSql)
         {
@@ -176,7 +181,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 	                DE.DPIE_NUM_DOCUMENTO, CE.CE_REF_DOCUMENTO, CE.CE_COD_PRODUTO, SUM(CE.CE_QTDE) as CE_QTDE, ISNULL(CE.CE_LOTE,'') AS CE_LOTE
                 FROM 
 	                TB_WMSINTERF_CONF_ENTRADA CE
-	                JOIN TB_WMSINTERF_DOC_ENTRADA_ITENS DE ON DE.DPIE_REF_DOCUMENTO = CE.CE_REF_DOCUMENTO
+	                JOIN (SELECT DISTINCT DPIE_REF_DOCUMENTO, DPIE_NUM_DOCUMENTO FROM TB_WMSINTERF_DOC_ENTRADA_ITENS) DE ON DE.DPIE_REF_DOCUMENTO = CE.CE_REF_DOCUMENTO
                 WHERE
 	                CE.STATUS = @Status
                 GROUP BY 
