@@ -267,11 +267,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         {
                             Log.Error("Ocorreu erro ao gravar o documento de entrada: " + doc.Codigo.ToString() + " - Erro: " + Err.Message);
 
-                            // On failure the error is logged before the rollback. The log call
-                            // itself can throw, and if it does the rollback is left to the
-                            // transaction's Dispose.
-                            ControleIntegracaoWriter.Save((int)IntegracaoEnum.DocumentoEntrada, doc.Codigo.ToString(), doc.Numero, 38616
-                                          , (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, "Erro: " + Err.Message);
+                            // On failure the error is logged before the rollback.
+                            // EnviarControleIntegracao swallows its own errors, so a logging
+                            // failure cannot skip the rollback or the documents that follow.
+                            EnviarControleIntegracao(doc.Codigo.ToString(), doc.Numero, "Erro: " + Err.Message, SituacaoIntegracaoSistema.ProcessadoComErro);
 
                             transacao.Rollback();
                         }
@@ -442,6 +441,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             catch (Exception Err)
             {
                 Log.Error("Documento de entrada. Erro ao coletar erros [ER] das TIs e enviar para controle integração. " + Err.Message);
+                // The import must not run after a failed collection, or it would delete headers
+                // whose results were never collected.
+                throw;
             }
         }
 
