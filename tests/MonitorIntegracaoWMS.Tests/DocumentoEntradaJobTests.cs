@@ -113,6 +113,18 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
         }
 
         [Fact]
+        public void Cfe_ItemComVariosLotesEnviaAContagemUmaVez()
+        {
+            RodarDce(Nota(900, 5, "1234", "K1", "01", Item(556, "P2", 6, new { Quantidade = 4, LoteInterno = "L1" }, new { Quantidade = 2, LoteInterno = "L2" })));
+            using (var banco = Ambiente.Banco())
+                banco.Execute("INSERT INTO TB_WMSINTERF_CONF_ENTRADA (CE_REF_DOCUMENTO, CE_COD_PRODUTO, CE_QTDE, STATUS) VALUES ('556', 'P2', 6, 'NP')");
+            Dados(new object[0]);
+            ConferenciaEntradaJob.Execute();
+
+            Assert.Equal(new[] { "556|6" }, ambiente.Posts("conferenciaEntrada").Select(p => $"{p["IdItemNota"]}|{p["QuantidadeConferida"]}"));
+        }
+
+        [Fact]
         public void Cfe_RecusaDaApiMarcaErComAMensagem()
         {
             var recusa = new[] { new { caminho = "conferenciaEntrada", campo = "IdItemNota", valor = "556", mensagem = "Item já conferido." } };

@@ -126,6 +126,38 @@ namespace GalraRo.MonitorIntegracaoWMS.Tests
                 Posts("controleintegracao/gravar"));
         }
 
+        [Fact]
+        public void BatimentoSaldo_FalhaDepoisDeReivindicar_MarcaME()
+        {
+            Ambiente.LimparTabelas("TB_WMSINTERF_BATIMENTO_SALDO");
+            Inserir("TB_WMSINTERF_BATIMENTO_SALDO", new[] { ("10", "P1"), ("30", "P2"), ("10", "P9"), ("10", "P9") }.Select(s => new { BS_COD_DEPOSITO = "1",
+                BS_COD_DEPOSITANTE = s.Item1, BS_COD_PRODUTO = s.Item2, BS_SALDO_DISPONIVEL = 2.5m, DATA_ATUALIZ = "2024-03-05 10:20:30", STATUS = "NP" }).ToArray());
+            ambiente.Dados(new
+            {
+                parametrosGerais = new[] { new { nomeInterno = "WMS_CHAVE_MOVIMENTACAO", oidItem = 0, valor = "" } },
+                listas = new Dictionary<string, object> { ["codigoIntegracao"] = DePara.Append(new { TipoIntegracao = 2124, CodigoMu = 5, CodigoParceiro = "30", CodigoDadoAdicional = 100001 }) },
+                rejeicoes = new[] { new { caminho = "estoqueIntegracao/gravar", campo = "CodigoProduto", valor = "P1", mensagem = "", status = 204 } }
+            });
+            ambiente.Iniciar();
+            BatimentoSaldoJob.Execute();
+
+            // An empty answer to the post, a branch of 7 or less and a duplicated key each leave the row failed, not claimed.
+            Assert.Equal(new[] { "P1|ME|Cannot perform", "P2|ME|Não foi possív", "P9|ME|Atualização da", "P9|ME|Atualização da" },
+                Linhas("SELECT BS_COD_PRODUTO, STATUS, LEFT(DESC_ERRO, 14) FROM TB_WMSINTERF_BATIMENTO_SALDO ORDER BY BS_COD_PRODUTO"));
+        }
+
+        [Fact]
+        public void AcertoEstoque_GruposDoMesmoProdutoEmDocumentosDiferentes_MarcamCadaUmOSeu()
+        {
+            Ambiente.LimparTabelas("TB_WMSINTERF_ACERTO_SALDO");
+            Inserir("TB_WMSINTERF_ACERTO_SALDO", new[] { ("D1", "31/12/2020", 5m), ("D2", "01/01/2021", 3m) }.Select(a => new { AE_COD_DEPOSITO = "1", AE_COD_DEPOSITANTE = "10",
+                AE_DOCUMENTO = a.Item1, AE_PRODUTO = "P1", AE_DATA_ACERTO = a.Item2, AE_QTDE = a.Item3, STATUS = "NP" }).ToArray());
+            Dados("", null, new { caminho = "estoqueIntegracao/inseririnventario", campo = "DataInventario", valor = "2021-01-01T00:00:00", mensagem = "Inventario fechado" });
+            AcertoEstoqueJob.Execute();
+
+            Assert.Equal(new[] { "D1|P|", "D2|ER|Inventario fechado" }, Linhas("SELECT AE_DOCUMENTO, STATUS, DESC_ERRO FROM TB_WMSINTERF_ACERTO_SALDO ORDER BY AE_DOCUMENTO"));
+        }
+
         private void Acertos(object rejeicao)
         {
             Ambiente.LimparTabelas("TB_WMSINTERF_ACERTO_SALDO");
