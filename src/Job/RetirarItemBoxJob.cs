@@ -25,7 +25,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
             {
                 // The job does nothing unless the configured WMS version is "BOX", checked
                 // case-insensitively and ignoring surrounding spaces.
-                VersaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                VersaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
                 if (!VersaoBoxInovatec)
                     return;
 
@@ -35,7 +35,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
                 if (datParametroBuscado == DateTime.MinValue || datParametroBuscado.AddHours(1) <= DateTime.Now)
                 {
                     _dataUltimaBuscaParametro = DateTime.Now.ToString();
-                    _parametroEndPointObterPedidoAguardConferencia = Main.ObterParametroIntegracao(38604, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
+                    _parametroEndPointObterPedidoAguardConferencia = Main.ObterParametroIntegracao((int)TipoIntegracaoSistema.Wms, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
                     // Only the last path segment is kept, so it can be matched by name below
                     // whatever the base address is.
                     var indexBarra = _parametroEndPointObterPedidoAguardConferencia.LastIndexOf("/");
@@ -101,7 +101,7 @@ ORDER BY CS.CS_REF_DOCUMENTO ASC";
                     {
                         Log.Error("Retirar item (box): " + response.Error.UserMessage);
 
-                        ControleIntegracaoWriter.Save(38604, dado.CS_REF_DOCUMENTO, "", 38654, 38621, 0, response.Error.UserMessage);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.CS_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, response.Error.UserMessage);
 
                         // The status update filters by document and no separated quantity, so
                         // every item of the same document is marked with this outcome, including
@@ -116,7 +116,7 @@ ORDER BY CS.CS_REF_DOCUMENTO ASC";
                     }
                     else
                     {
-                        ControleIntegracaoWriter.Save(38604, dado.CS_REF_DOCUMENTO, "", 38654, 38620, 0, "");
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.CS_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, 0, "");
 
                         // Only rows still pending are marked, so an item of the same document that
                         // failed earlier in this run keeps its error.

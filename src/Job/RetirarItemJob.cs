@@ -26,7 +26,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
             lock (Main.SyncRetirarItem)
             {
                 // In the BOX version the job does nothing, so no records are read or sent.
-                versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                 if (versaoBoxInovatec)
                 {
@@ -41,7 +41,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
                 if (data == DateTime.MinValue || data.AddHours(1) <= DateTime.Now)
                 {
                     dataUltimaBuscaParametro = DateTime.Now.ToString();
-                    parametroEndPointObterPedidoAguardConferencia = Main.ObterParametroIntegracao(38604, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
+                    parametroEndPointObterPedidoAguardConferencia = Main.ObterParametroIntegracao((int)TipoIntegracaoSistema.Wms, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
 
                     // Only the last path segment is kept, e.g. "api/X/Pedidos" becomes "Pedidos";
                     // a value with no slash is kept whole.
@@ -150,7 +150,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
 
                         // The integration-control record is written before the status update, so a
                         // failed update still leaves the log entry.
-                        ControleIntegracaoWriter.Save(38604, dado.FS_REF_DOCUMENTO, "", 38654, 38621, 0, resposta.Error.UserMessage);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.FS_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, resposta.Error.UserMessage);
 
                         // The update is keyed by document, product and lot, so only this row gets
                         // this status, not the other rows of the document.
@@ -169,7 +169,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
                         continue;
                     }                   
 
-                    ControleIntegracaoWriter.Save(38604, dado.FS_REF_DOCUMENTO, "", 38654, 38620, 0, "");
+                    ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.FS_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, 0, "");
 
                     con.Execute(@"UPDATE TB_WMSINTERF_FALTA_SALDO
                                                                 SET STATUS = @STATUS

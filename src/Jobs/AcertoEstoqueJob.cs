@@ -51,7 +51,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             try
                             {
                                 dynamic content = new ExpandoObject();
-                                content.OidFilial = Main.Integracao.GetCodigoMu(2124, 38615, acerto.AE_COD_DEPOSITANTE.ToString());
+                                content.OidFilial = Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.RegistroInventario, acerto.AE_COD_DEPOSITANTE.ToString());
 
                                 if (usarChaveMovimentacao)
                                     content.ReferenciaProduto = acerto.AE_PRODUTO;
@@ -163,7 +163,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         {
             try
             {
-                ControleIntegracaoWriter.Save(38604, chavePrimaria, chavePrimariaRelacionada, 38615, (int)situacao, 0, descricaoErro, "", "");
+                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, chavePrimaria, chavePrimariaRelacionada, (int)OperacaoIntegracaoSistema.RegistroInventario, (int)situacao, 0, descricaoErro, "", "");
             }
             catch (Exception exc)
             {

@@ -79,14 +79,14 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // Logged before the UPDATE, so if the UPDATE throws, the attempt is
                             // already recorded while the row stays pending and is sent again next
                             // run.
-                            ControleIntegracaoWriter.Save(38604, item.CB_REF_DOCUMENTO, "", 38657, 38621, 0, response.Error.UserMessage);
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, item.CB_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.BaixaSaldo, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, response.Error.UserMessage);
                             conn.Execute(@"UPDATE TB_WMSINTERF_CONF_BAIXA
                             SET STATUS = @STATUS, DESC_ERRO = @DESC_ERRO
                             WHERE (CB_REF_DOCUMENTO = @CB_REF_DOCUMENTO)", new { STATUS = StatusTI.ProcessadoComErroMU.ToDescriptionString(), DESC_ERRO = response.Error.UserMessage, item.CB_REF_DOCUMENTO });
                         }
                         else
                         {
-                            ControleIntegracaoWriter.Save(38604, item.CB_REF_DOCUMENTO, "", 38657, 38620, 0, "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, item.CB_REF_DOCUMENTO, "", (int)OperacaoIntegracaoSistema.BaixaSaldo, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, 0, "");
                             conn.Execute(@"UPDATE TB_WMSINTERF_CONF_BAIXA
                             SET STATUS = @STATUS
                             WHERE (CB_REF_DOCUMENTO = @CB_REF_DOCUMENTO)", new { STATUS = StatusTI.ProcessadoMU.ToDescriptionString(), item.CB_REF_DOCUMENTO });

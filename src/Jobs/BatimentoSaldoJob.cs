@@ -58,12 +58,12 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         
                         try
                         {
-                            filial = Main.Integracao.GetCodigoMu(2124, 38614, saldo.BS_COD_DEPOSITANTE?.ToString());
+                            filial = Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.RegistroBatimentoSaldo, saldo.BS_COD_DEPOSITANTE?.ToString());
                         }
                         catch (Exception)
                         {
                             var erro = "Não foi possível obter o oid da filial com codigo integração [" + saldo.BS_COD_DEPOSITANTE?.ToString() + "]";
-                            ControleIntegracaoWriter.Save(38604, filial.ToString(), saldo.BS_COD_TIPO_ESTOQUE_ERP?.ToString(), 38614, 38621, 0, erro);
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, filial.ToString(), saldo.BS_COD_TIPO_ESTOQUE_ERP?.ToString(), (int)OperacaoIntegracaoSistema.RegistroBatimentoSaldo, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, erro);
                             AtualizarTabelaBatimentoSaldo(conn, StatusTI.ProcessadoComErroMU, StatusTI.ProcessadoWMS, erro, saldo);
                             reivindicado = false;
                         }
@@ -76,7 +76,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         }
 
                         dynamic message = new ExpandoObject();
-                        message.OidTipoIntegracao = 38604;
+                        message.OidTipoIntegracao = (int)TipoIntegracaoSistema.Wms;
                         message.OidFilial = filial;
                         // The parameter WMS_CHAVE_MOVIMENTACAO ("R", case-insensitive) decides
                         // whether BS_COD_PRODUTO is sent as a reference or as a code.
@@ -103,7 +103,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             continue;
                         }
                         Log.Error("Batimento Saldo: " + resultPost.Error.UserMessage);
-                        ControleIntegracaoWriter.Save(38604, filial.ToString(), saldo.BS_COD_TIPO_ESTOQUE_ERP?.ToString(), 38614, 38621, 0, resultPost.Error.UserMessage);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, filial.ToString(), saldo.BS_COD_TIPO_ESTOQUE_ERP?.ToString(), (int)OperacaoIntegracaoSistema.RegistroBatimentoSaldo, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, resultPost.Error.UserMessage);
                         AtualizarTabelaBatimentoSaldo(conn, StatusTI.ProcessadoComErroMU, StatusTI.ProcessadoWMS, resultPost.Error.UserMessage, saldo);
                     }
                     catch (Exception ex)

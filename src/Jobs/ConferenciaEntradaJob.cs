@@ -227,7 +227,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         {
             try
             {
-                ControleIntegracaoWriter.Save(38604, chavePrimaria, chavePrimariaRelacionada, 38650, (int)situacao, 0, descricaoErro, "", "");
+                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, chavePrimaria, chavePrimariaRelacionada, (int)OperacaoIntegracaoSistema.ConferenciaEntrada, (int)situacao, 0, descricaoErro, "", "");
             }
             catch (Exception e)
             {

@@ -82,9 +82,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         // Only the exact value "BOX" turns this mode on, after upper-casing and
                         // trimming. Any other value, including an empty one, leaves it off.
-                        versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                        versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
-                        parametroEndPointObterPedidoAguardConferencia = Main.ParametroIntegracaoObterCache(38604, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
+                        parametroEndPointObterPedidoAguardConferencia = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
                         // The endpoint name is logged only when it comes from the parameter. The
                         // default below is applied silently.
                         if (parametroEndPointObterPedidoAguardConferencia != string.Empty)
@@ -236,7 +236,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                     // A failure is recorded against the load number. The other loads in the same
                     // run are still processed.
-                    ControleIntegracaoWriter.Save(38604, carga.NumeroCarga.ToString().Trim(), string.Empty, (int)TipoIntegracaoEnum.IntegracaoInicial, 38621, 0, ex.Message.Trim(), "", "");
+                    ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, carga.NumeroCarga.ToString().Trim(), string.Empty, (int)TipoIntegracaoEnum.IntegracaoInicial, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, ex.Message.Trim(), "", "");
                 }
 
 
@@ -559,7 +559,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // that entry exists only for data that was actually committed.
                             dbContextTransaction.Commit();
 
-                            ControleIntegracaoWriter.Save(38604, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, 38619, 0, "", "", "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, (int)SituacaoIntegracaoSistema.Enviado, 0, "", "", "");
 
                         }
                         catch (Exception exdupl)
@@ -569,7 +569,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             Serilog.Log.Information(exdupl.ToString());
                             Serilog.Log.Information(exdupl.StackTrace.ToString());
 
-                            ControleIntegracaoWriter.Save(38604, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, 38621, 0, exdupl.Message.Trim(), "", "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, exdupl.Message.Trim(), "", "");
 
                             // The rollback runs after the failure has been logged and recorded. An
                             // exception from Save would skip it, and disposing the transaction
@@ -800,7 +800,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         if (codigoEquivalenteEntidadeTipoDocumento == (int)Enums.EntidadeEnum.DocumentoSaida && chaveDocumento != null)
                             chaveDocumento = item.DPCS_NUM_DOCUMENTO.Trim();
 
-                        ControleIntegracaoWriter.Save(38604, item.DPCS_TIPO_DOCUMENTO.Trim().Equals(nameof(Enums.TipoSaidaEnum.P)) ? item.DPCS_REF_DOCUMENTO : string.Empty, string.Empty, codigoEquivalenteEntidadeTipoDocumento, Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? 38620 : 38621, 0, item.DESC_ERRO ?? string.Empty);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, item.DPCS_TIPO_DOCUMENTO.Trim().Equals(nameof(Enums.TipoSaidaEnum.P)) ? item.DPCS_REF_DOCUMENTO : string.Empty, string.Empty, codigoEquivalenteEntidadeTipoDocumento, Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? (int)SituacaoIntegracaoSistema.ProcessadoComSucesso : (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, item.DESC_ERRO ?? string.Empty);
 
                         // Only this document's header in the load is updated.
                         connection.Execute(@"UPDATE 
@@ -829,7 +829,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         // Item results are recorded by product and lot, together with the document
                         // number and the load reference.
-                        ControleIntegracaoWriter.Save(38604, item.DPIS_COD_PRODUTO, item.DPIS_LOTE ?? string.Empty, codigoEquivalenteEntidadeTipoDocumento, Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? 38620 : 38621, 0, item.DESC_ERRO ?? string.Empty, numeroDocumento, item.DPIS_REFERENCIA);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, item.DPIS_COD_PRODUTO, item.DPIS_LOTE ?? string.Empty, codigoEquivalenteEntidadeTipoDocumento, Enums.StatusTI.ProcessadoWMS.ToDescriptionString().Equals(item.STATUS) ? (int)SituacaoIntegracaoSistema.ProcessadoComSucesso : (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, item.DESC_ERRO ?? string.Empty, numeroDocumento, item.DPIS_REFERENCIA);
 
                         connection.Execute(atualizarItens,
                             new

@@ -20,7 +20,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             // it guards the static settings used below.
             lock (Main.SyncConferirItem)
             {
-                parametroEndPointObterPedidoAguardConferencia = Main.ParametroIntegracaoObterCache(38604, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
+                parametroEndPointObterPedidoAguardConferencia = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "INTEGRACAO_NF_SAIDA_NOME_ENDPOINT_PARA_OBTER_PEDIDOS_AG_CONFERENCIA").Trim();
                 if (parametroEndPointObterPedidoAguardConferencia != string.Empty)
                     Log.Information("[Integração documento de saída] Nome do EndPoint para obter os pedidos aguardando conferência: [" + parametroEndPointObterPedidoAguardConferencia + "]");
 
@@ -33,7 +33,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 if (indice > -1)
                     parametroEndPointObterPedidoAguardConferencia = parametroEndPointObterPedidoAguardConferencia.Substring(indice + 1);
 
-                versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                 var wmsItens = ConsultarDadosNaoProcessadosTabelaIntegracao();
                 EnviarDadosApi(wmsItens);
@@ -95,7 +95,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     if (result.HasError)
                     {
                         Log.Error("Conferir item: " + result.Error.UserMessage);
-                        ControleIntegracaoWriter.Save(38604, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, 38654, 38621, 0, result.Error.UserMessage);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, result.Error.UserMessage);
                         // The update matches this group's document, series and reference. Lot
                         // groups of the same rows share them, so a failed lot marks them failed.
                         conn.Execute(@"UPDATE TB_WMSINTERF_CONF_SEPARACAO
@@ -111,7 +111,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         continue;
                     }
                     else
-                        ControleIntegracaoWriter.Save(38604, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, 38654, 38620, 0, "");
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, row.CS_REF_DOCUMENTO, row.CS_NUM_DOCUMENTO, (int)OperacaoIntegracaoSistema.ConfirmacaoSeparacaoPedidoVenda, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, 0, "");
 
                     // Success marks the same group's rows as processed, but only those still
                     // pending, so a row that a lot group marked failed keeps its error.

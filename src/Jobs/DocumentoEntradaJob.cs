@@ -452,7 +452,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         {
             try
             {
-                ControleIntegracaoWriter.Save((int)IntegracaoEnum.DocumentoEntrada, chavePrimaria, chavePrimariaRelacionada, 38616
+                ControleIntegracaoWriter.Save((int)IntegracaoEnum.DocumentoEntrada, chavePrimaria, chavePrimariaRelacionada, (int)OperacaoIntegracaoSistema.RegistroDocumentoEntrada
                                               , (int)situacao, 0, descricaoErro
                                               , ChaveMestre, ChaveRelacionadaMestre);
             }

@@ -58,7 +58,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 // The flag is read once per run, under the lock, and every later step of this run
                 // uses it. In BOX mode document numbers are zero-padded; for example 123 becomes
                 // "0000000123", and a series of "1" becomes "001".
-                versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                 // Errors and successes are reported before the new deletions are imported. Rows
                 // inserted in this run are still in NaoProcesadoWMS, so they are not touched until
@@ -83,7 +83,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 // This blocks on .Result so the job keeps its synchronous shape while it holds the
                 // lock. The page size comes from the "pageSize" app setting.
                 var response = Helpers.JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<MontagemCargaExcluidaViewModel>>>(
-                new Uri(Main.EndPoint + $"orcamentoIntegracao/montagemDeCargaExcluidas?token={Main.Token.Token}&oidIntegracao=38604&numeroPagina={page}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
+                new Uri(Main.EndPoint + $"orcamentoIntegracao/montagemDeCargaExcluidas?token={Main.Token.Token}&oidIntegracao={(int)TipoIntegracaoSistema.Wms}&numeroPagina={page}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
 
                 // A null response ends paging, but pages that were already read are still
                 // imported.
@@ -170,7 +170,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                             Log.Error($"x-sqlExcluirCancelamento= SLC_NUM_DOCUMENTO={numDoc} - SLC_REF_DOCUMENTO={montagemCargaExcluida.Carga}");
 
-                            montagemCargaExcluida.OidFilial = (int)Main.Integracao.GetCodigoMu(2124, 38658, sqlSelectDocumento.DPCS_COD_DEPOSITANTE.ToString());
+                            montagemCargaExcluida.OidFilial = (int)Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CancelamentoPedido, sqlSelectDocumento.DPCS_COD_DEPOSITANTE.ToString());
 
                             Log.Error($"x-montagemCargaExcluida.OidFilial={montagemCargaExcluida.OidFilial}");
 
@@ -186,7 +186,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 VALUES
 	                (@SLC_COD_DEPOSITO,@SLC_COD_DEPOSITANTE,@SLC_NUM_DOCUMENTO,@SLC_SERIE_DOCUMENTO,@STATUS,@SLC_REF_DOCUMENTO, @SLC_COD_DEPOSITO_ERP, @SLC_COD_DEPOSITANTE_ERP)", argsAdicionarCancelamento);
 
-                            ControleIntegracaoWriter.Save(38604, montagemCargaExcluida.Numero.ToString(), montagemCargaExcluida.Carga.ToString(), 38658, 38619, EnumLogTipo.Info, "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, montagemCargaExcluida.Numero.ToString(), montagemCargaExcluida.Carga.ToString(), (int)OperacaoIntegracaoSistema.CancelamentoPedido, (int)SituacaoIntegracaoSistema.Enviado, EnumLogTipo.Info, "");
                         }
                     }
                 }
@@ -197,7 +197,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     Log.Information(e.StackTrace.ToString());
 
                     Log.Error("Montagem de carga excluídas: " + e);
-                    ControleIntegracaoWriter.Save(38604, montagemCargaExcluida.Numero.ToString(), montagemCargaExcluida.Carga.ToString(), 38658, 38621, EnumLogTipo.Info, e.Message);
+                    ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, montagemCargaExcluida.Numero.ToString(), montagemCargaExcluida.Carga.ToString(), (int)OperacaoIntegracaoSistema.CancelamentoPedido, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, e.Message);
                 }
             }
         }
@@ -219,7 +219,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     if (item.SLC_NUM_DOCUMENTO.IndexOf("/") > -1)
                         numeroDocumento = item.SLC_NUM_DOCUMENTO.Substring(0, item.SLC_NUM_DOCUMENTO.IndexOf("/"));
 
-                    ResponseViewModel<bool> retorno = ControleIntegracaoWriter.Save(38604, numeroDocumento, item.SLC_REF_DOCUMENTO, 38658, 38621, EnumLogTipo.Info, (!string.IsNullOrEmpty(item.DESC_ERRO) ? item.DESC_ERRO : ""));
+                    ResponseViewModel<bool> retorno = ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, numeroDocumento, item.SLC_REF_DOCUMENTO, (int)OperacaoIntegracaoSistema.CancelamentoPedido, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, (!string.IsNullOrEmpty(item.DESC_ERRO) ? item.DESC_ERRO : ""));
                     // If the ERP does not confirm the save, the whole pass stops and the row is
                     // left in error status. Later rows wait for the next run, so rows are never
                     // marked as reported without an acknowledgement.
@@ -252,7 +252,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     if (item.SLC_NUM_DOCUMENTO.IndexOf("/") > -1)
                         numeroDocumento = item.SLC_NUM_DOCUMENTO.Substring(0, item.SLC_NUM_DOCUMENTO.IndexOf("/"));
 
-                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save(38604, numeroDocumento, item.SLC_REF_DOCUMENTO, 38658, 38620, EnumLogTipo.Info, "");
+                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, numeroDocumento, item.SLC_REF_DOCUMENTO, (int)OperacaoIntegracaoSistema.CancelamentoPedido, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, EnumLogTipo.Info, "");
                     // This stops the pass the same way as the error report. An unconfirmed row
                     // stays in ProcessadoWMS and is sent again on the next run.
                     if (response.HasError || response.Data != true)

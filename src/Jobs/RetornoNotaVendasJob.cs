@@ -43,7 +43,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         // effect on the next pass. In BOX mode, order numbers are padded to 10
                         // digits and series to 3 (order 1234 becomes "0000001234", series "1"
                         // becomes "001"), and the model is forced to "0055".
-                        versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                        versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                         // Rows the warehouse has already finished are reported back before the
                         // import runs. The import deletes rows by RNV_REF_DOCUMENTO, so a row must
@@ -81,7 +81,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             {
                 // .Result blocks this thread until the request completes. The page size comes from
                 // the "pageSize" app setting.
-                var result = JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<NotaFiscalSaidaViewModel>>>(new Uri($"{Main.EndPoint}notaFiscalSaida/autorizadasPelaSefaz?token={Main.Token.Token}&oidIntegracao=38604&dataInicial={data.ToString()}&numeroPagina={pageNumber}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
+                var result = JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<NotaFiscalSaidaViewModel>>>(new Uri($"{Main.EndPoint}notaFiscalSaida/autorizadasPelaSefaz?token={Main.Token.Token}&oidIntegracao={(int)TipoIntegracaoSistema.Wms}&dataInicial={data.ToString()}&numeroPagina={pageNumber}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
 
                 if (result == null)
                 {
@@ -128,7 +128,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
             while (true)
             {
-                var result = JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<NotaFiscalSaidaViewModel>>>(new Uri($"{Main.EndPoint}notaFiscalSaida/canceladasPelaSefaz?token={Main.Token.Token}&oidIntegracao=38604&numeroPagina={pageNumber}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
+                var result = JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<NotaFiscalSaidaViewModel>>>(new Uri($"{Main.EndPoint}notaFiscalSaida/canceladasPelaSefaz?token={Main.Token.Token}&oidIntegracao={(int)TipoIntegracaoSistema.Wms}&numeroPagina={pageNumber}&tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}"), "application/json", null).Result;
 
                 if (result == null)
                 {
@@ -240,7 +240,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             RNV_COD_DEPOSITANTE_ERP = string.Empty
                         });
 
-                        ControleIntegracaoWriter.Save(38604, data.NumeroOrdem.ToString(), data.NumeroNota, 38656, 38619, 0, "");
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, data.NumeroOrdem.ToString(), data.NumeroNota, (int)OperacaoIntegracaoSistema.RetornoNotaVenda, (int)SituacaoIntegracaoSistema.Enviado, 0, "");
                     }
                 }
                 catch (Exception ex)
@@ -250,7 +250,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     Log.Information(ex.ToString());
                     Log.Information(ex.StackTrace.ToString());
 
-                    ControleIntegracaoWriter.Save(38604, data.NumeroOrdem.ToString(), data.NumeroNota, 38656, 38621, 0, ex.Message);
+                    ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, data.NumeroOrdem.ToString(), data.NumeroNota, (int)OperacaoIntegracaoSistema.RetornoNotaVenda, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, ex.Message);
                 }
             }
         }
@@ -264,7 +264,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     STATUS = StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                 }))
                 {
-                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save(38604, data.RNV_REF_DOCUMENTO, data.RNV_NUM_NOTA_FISCAL, 38656, 38621, 0, (string.IsNullOrEmpty(data.DESC_ERRO) ? "" : data.DESC_ERRO));
+                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, data.RNV_REF_DOCUMENTO, data.RNV_NUM_NOTA_FISCAL, (int)OperacaoIntegracaoSistema.RetornoNotaVenda, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, (string.IsNullOrEmpty(data.DESC_ERRO) ? "" : data.DESC_ERRO));
 
                     // The first report that is not accepted stops the whole pass. That row and
                     // every row after it keep their status and are sent again on the next run.
@@ -293,7 +293,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     STATUS = StatusTI.ProcessadoWMS.ToDescriptionString()
                 }))
                 {
-                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save(38604, data.RNV_REF_DOCUMENTO, data.RNV_NUM_NOTA_FISCAL, 38656, 38620, 0, "");
+                    ResponseViewModel<bool> response = ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, data.RNV_REF_DOCUMENTO, data.RNV_NUM_NOTA_FISCAL, (int)OperacaoIntegracaoSistema.RetornoNotaVenda, (int)SituacaoIntegracaoSistema.ProcessadoComSucesso, 0, "");
 
                     // The first report that is not accepted stops the pass. Unreported rows stay
                     // in ProcessadoWMS and are retried on the next run.

@@ -4,6 +4,7 @@ using Dapper;
 using Serilog;
 using GalraRo.MonitorIntegracaoWMS.Models;
 using System.Linq;
+using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 
 namespace GalraRo.MonitorIntegracaoWMS.Jobs
@@ -27,8 +28,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     try
                     {
                         var msg = Main.Integracao.GetCodigoMu(
-                            2124, 38609, 
-                            erro.COD_ERP + " " + erro.TE_DESCRICAO, 38599);
+                            (int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, 
+                            erro.COD_ERP + " " + erro.TE_DESCRICAO, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
                         var codErp = msg.ToString();
                         // An empty or "0" integration code counts as not found, so the failure is
                         // logged under the record's ERP code instead.
@@ -46,11 +47,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 AND TE_DEPOSITO_ERP = @TeDepositoErp",
                             new { TeCodigo = erro.TE_CODIGO, CodErp = erro.COD_ERP, TeDepositoErp = erro.TE_DEPOSITO_ERP });
                         ControleIntegracaoWriter.Save(
-                            38604, 
+                            (int)TipoIntegracaoSistema.Wms, 
                             codErp, 
                             "", 
-                            38608, 
-                            38621, 
+                            (int)OperacaoIntegracaoSistema.CadastroTipoEstoque, 
+                            (int)SituacaoIntegracaoSistema.ProcessadoComErro, 
                             0,
                             erro.DESC_ERRO
                         );

@@ -1,4 +1,5 @@
 using Dapper;
+using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 using GalraRo.MonitorIntegracaoWMS.Models;
 using Serilog;
@@ -42,10 +43,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         // A failure here, in the UPDATE or in Save only logs and moves on, so one
                         // bad row never stops the rest.
                         var codigoMu = Main.Integracao.GetCodigoMu(
-                            2124,
-                            38609,
+                            (int)TipoDeIntegracao.Filial,
+                            (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante,
                             $"{erro.TED_COD_DEPOSITANTE_ERP} {erro.TE_DESCRICAO}",
-                            38599);
+                            (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
 
                         string codigoErp = codigoMu.ToString();
                         // A missing or zero code from GetCodigoMu falls back to the row's own
@@ -74,7 +75,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 CodDepositoErp = (object)erro.TED_COD_DEPOSITO_ERP
                             });
 
-                        ControleIntegracaoWriter.Save(38604, codigoErp, "", 38609, 38621, 0, erro.DESC_ERRO);
+                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, codigoErp, "", (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, erro.DESC_ERRO);
                     }
                     catch
                     {

@@ -75,7 +75,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         // A failure is recorded per item and the loop carries on with the next
                         // item.
-                        Helpers.ControleIntegracaoWriter.Save(38604, item.Codigo, "", 38608, 38621, 0, "Erro: " + ex.Message, "", "");
+                        Helpers.ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, item.Codigo, "", (int)OperacaoIntegracaoSistema.CadastroTipoEstoque, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, "Erro: " + ex.Message, "", "");
                     }
                 }
             }

@@ -5,6 +5,7 @@ using Dapper;
 using System.Configuration;
 using Serilog;
 using System.Data.SqlClient;
+using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 using GalraRo.MonitorIntegracaoWMS.Models;
 
@@ -107,7 +108,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                     // Any value other than "BOX", ignoring case and surrounding spaces, selects
                     // the non-box mode.
-                    versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                    versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                     ConsultarDadosComErrosTabelaIntegracao();
 
@@ -177,7 +178,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         {
             List<TipoEstoqueViewModel> tipoEstoques = new List<TipoEstoqueViewModel>();
 
-            foreach (var item in Main.Integracao.ObterCodigos(2124, 38609, 38599))
+            foreach (var item in Main.Integracao.ObterCodigos((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel))
             {
                 TipoEstoqueViewModel registro = new TipoEstoqueViewModel
                 {

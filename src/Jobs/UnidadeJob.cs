@@ -53,7 +53,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 // The flag is reread on every run, inside the lock, so a changed parameter takes
                 // effect on the next run. It only decides UM_CASA_DECIMAL in the unit-of-measure
                 // import.
-                versaoBoxInovatec = Main.ParametroIntegracaoObterCache(38604, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
+                versaoBoxInovatec = Main.ParametroIntegracaoObterCache((int)TipoIntegracaoSistema.Wms, "VERSAO_WMS_INOVATECH").ToUpper().Trim() == "BOX";
 
                 ConsultarDadosComErrosTabelaIntegracao();
 
@@ -130,7 +130,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                     WHERE (COD_ERP = @COD_ERP)",
                                                         new
                                                         {
-                                                            COD_ERP = Main.Integracao.GetCodigoParceiro(64, 38606, unidade.Codigo),
+                                                            COD_ERP = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Unidade, (int)OperacaoIntegracaoSistema.CadastroUnidadeCarga, unidade.Codigo),
                                                         });
 
                                     // UC_CODIGO is always written as 0 here.
@@ -143,7 +143,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                           UC_CODIGO = 0,
                                                           UC_DESCRICAO = unidade.Nome,
                                                           STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString(),
-                                                          COD_ERP = Main.Integracao.GetCodigoParceiro(64, 38606, unidade.Codigo)
+                                                          COD_ERP = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Unidade, (int)OperacaoIntegracaoSistema.CadastroUnidadeCarga, unidade.Codigo)
                                                       });
                                 }
                             }
@@ -151,7 +151,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             {
                                 Log.Error($"Unidade {unidade.Codigo} carga: " + ex.Message);
                                 // The error is stored against the unit code with no second key.
-                                ControleIntegracaoWriter.Save(38604, unidade.Codigo.ToString(), "", 38606, 38621, 0,
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, unidade.Codigo.ToString(), "", (int)OperacaoIntegracaoSistema.CadastroUnidadeCarga, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0,
                                     ex.Message, "", "");
                             }
 
@@ -165,7 +165,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                                WHERE (COD_ERP = @COD_ERP)",
                                         new
                                         {
-                                            COD_ERP = Main.Integracao.GetCodigoParceiro(64, 38607, unidade.Codigo)
+                                            COD_ERP = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Unidade, (int)OperacaoIntegracaoSistema.CadastroUnidadeAcondicionamento, unidade.Codigo)
                                         });
 
                                     // The description is cut to its first 20 characters, so longer
@@ -179,14 +179,14 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         UA_CODIGO = 0,
                                         UA_DESCRICAO = unidade.Nome.Left(20),
                                         STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString(),
-                                        COD_ERP = Main.Integracao.GetCodigoParceiro(64, 38607, unidade.Codigo)
+                                        COD_ERP = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Unidade, (int)OperacaoIntegracaoSistema.CadastroUnidadeAcondicionamento, unidade.Codigo)
                                     });
                                 }
                             }
                             catch (Exception ex)
                             {
                                 Log.Error($"Unidade {unidade.Codigo} acondicionamento: " + ex.Message);
-                                ControleIntegracaoWriter.Save(38604, unidade.Codigo.ToString(), "", 38607, 38621, 0,
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, unidade.Codigo.ToString(), "", (int)OperacaoIntegracaoSistema.CadastroUnidadeAcondicionamento, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0,
                                     ex.Message, "", "");
                             }
 
@@ -198,10 +198,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // A unit of measure is written once per warehouse code returned
                                 // here. The try sits inside the loop, so one failing warehouse
                                 // does not stop the others.
-                                foreach (var codigo in Main.Integracao.ObterCodigos(2124, 38605))
+                                foreach (var codigo in Main.Integracao.ObterCodigos((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroUnidadeMedida))
                                     try
                                     {
-                                        var codigoUM = Main.Integracao.GetCodigoParceiro(64, 38605, unidade.Codigo);
+                                        var codigoUM = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Unidade, (int)OperacaoIntegracaoSistema.CadastroUnidadeMedida, unidade.Codigo);
                                         var casaDecimal = "";
 
                                         // Decimal places are "3" only for the BOX version;
@@ -246,7 +246,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         Log.Error($"Unidade {unidade.Codigo} medida: " + ex.Message);
                                         // The warehouse's own code is passed as the second key, so
                                         // each failing warehouse is recorded separately.
-                                        ControleIntegracaoWriter.Save(38604, unidade.Codigo.ToString(), codigo.CodigoMu.ToString(), 38605, 38621, 0,
+                                        ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, unidade.Codigo.ToString(), codigo.CodigoMu.ToString(), (int)OperacaoIntegracaoSistema.CadastroUnidadeMedida, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0,
                                             ex.Message, "", "");
                                     }
                             }
@@ -323,10 +323,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
         /// </summary>
         private static void ExportarDadosComErrosTabelaIntegracao(dynamic unidade, OperacaoIntegracaoSistema operacaoIntegracaoSistema)
         {
-            ResponseViewModel<bool> respostaControle = ControleIntegracaoWriter.Save(38604,
+            ResponseViewModel<bool> respostaControle = ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms,
                                     unidade.COD_ERP,
                                     operacaoIntegracaoSistema == OperacaoIntegracaoSistema.CadastroUnidadeMedida ? unidade.UM_COD_DEPOSITO_ERP : "",
-                                    (int)operacaoIntegracaoSistema, 38621, 0,
+                                    (int)operacaoIntegracaoSistema, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0,
                                     unidade.DESC_ERRO);
 
             // An unconfirmed save leaves the row untouched, so it is never marked without having
