@@ -1,14 +1,12 @@
 namespace GalraRo.MonitorIntegracaoWMS.Enums
 {
     /// <summary>
-    /// Integrator codes passed where an int is expected; the same numbers as TipoIntegracaoSistema
-    /// and TipoDeIntegracao.
+    /// Integrator codes passed where an int is expected; the same numbers as TipoIntegracaoSistema.
     /// </summary>
     public static class IntegracaoEnum
     {
         public const int DocumentoEntrada = (int)TipoIntegracaoSistema.Wms;
         public const int Saida = (int)TipoIntegracaoSistema.Wms;
-        public const int EntradaManual = (int)TipoDeIntegracao.Filial;
     }
 
     public enum EntidadeEnum
@@ -55,17 +53,5 @@ namespace GalraRo.MonitorIntegracaoWMS.Enums
     {
         UnidadeMedida = OperacaoIntegracaoSistema.CadastroUnidadeMedida,
         Embalagem = OperacaoIntegracaoSistema.CadastroEmbalagem
-    }
-
-    public enum Operacao
-    {
-        Integracao = SituacaoIntegracaoSistema.ProcessadoComErro,
-        INSERT = 0
-    }
-
-    public enum TipoIntegracao
-    {
-        TipoOperacao = TipoIntegracaoSistema.Wms,
-        ENTRADA = SituacaoIntegracaoSistema.ProcessadoComErro
     }
 }

@@ -1,5 +1,4 @@
 using Dapper;
-using GalraRo.MonitorIntegracaoWMS.Constants;
 using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 using GalraRo.MonitorIntegracaoWMS.Models;
@@ -314,7 +313,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString(),
                 DPIE_MOD_DOC = modeloDoc,
                 DIPIE_CHAVE_ACESSO = nota.ChaveNFe ?? string.Empty,
-                DPIE_COD_TIPO_ESTOQUE_ERP = !string.IsNullOrEmpty(nota.CodigoDeposito?.Trim()) ? nota.CodigoDeposito : Main.Integracao.GetCodigoParceiro((int)IntegracaoEnum.EntradaManual, IntegracaoTipoOrigem.T_TipoDeposito, nota.OidFilial, (int)IntegracaoSistema.ERP).Substring(0, 2),
+                DPIE_COD_TIPO_ESTOQUE_ERP = !string.IsNullOrEmpty(nota.CodigoDeposito?.Trim()) ? nota.CodigoDeposito : Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, nota.OidFilial, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel).Substring(0, 2),
                 DPIE_COD_DEPOSITO_ERP = versaoBoxInovatec ? null : string.Empty,
                 DPIE_COD_DEPOSITANTE_ERP = (string)nota.OidFilial.ToString(),
                 DPIE_REF_DOCUMENTO = item.Id

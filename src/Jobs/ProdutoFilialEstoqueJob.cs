@@ -534,7 +534,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         chavePrimaria,
                         chavePrimariaRelacionada,
                         erroProduto ? (int)IntegracaoCodigoEntidade.UnidadeMedida : (int)IntegracaoCodigoEntidade.Embalagem,
-                        (int)Operacao.Integracao,
+                        (int)SituacaoIntegracaoSistema.ProcessadoComErro,
                         0,
                         descricaoErro,
                         "",

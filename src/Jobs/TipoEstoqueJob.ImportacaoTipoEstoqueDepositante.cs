@@ -1,5 +1,4 @@
 using Dapper;
-using GalraRo.MonitorIntegracaoWMS.Business;
 using GalraRo.MonitorIntegracaoWMS.Enums;
 using GalraRo.MonitorIntegracaoWMS.Helpers;
 using GalraRo.MonitorIntegracaoWMS.Models;
@@ -41,8 +40,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     {
                         // Both codes must resolve before anything is written for this stock type,
                         // because the partner depositor code goes into every row.
-                        codigoDepositoMu = Main.Integracao.GetCodigoMu(Instalacao.BOX_MU, Depositante.BOX_ESTOQUES, estoquedisponiveis.DadoAdicionalCompleto, (int)MU_CodigoDepositante.BOX_MU);
-                        depositanteBox = Main.Integracao.GetCodigoParceiro(Instalacao.BOX_MU, Depositante.BOX_ESTOQUES, codigoDepositoMu);
+                        codigoDepositoMu = Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, estoquedisponiveis.DadoAdicionalCompleto, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
+                        depositanteBox = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, codigoDepositoMu);
                     }
                     catch (Exception ex)
                     {
@@ -119,7 +118,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante (TED_DEPOSITANTE/" + nomeCampoCarga + "): (" + depositanteBox + "/" + estoquedisponiveis.Codigo + ") - Erro:" + ex.Message + "\n" + ex);
                             // Records the failure in the integration control table so the row is
                             // not lost silently.
-                            ControleIntegracaoWriter.Save((int)EnumView.Tipo_Estoque_Depositante, depositanteBox, estoquedisponiveis.Codigo, (int)Depositante.BOX_ESTOQUES, (int)TipoIntegracao.ENTRADA, (int)Operacao.INSERT, "Erro: " + ex.Message, "", "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoquedisponiveis.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                         }
                     }
 
@@ -180,7 +179,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // The tag [1] tells this failure apart from the non-identity
                                 // path's [2].
                                 Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante: " + depositanteBox + " [1] - Erro: " + ex.Message + "\n" + ex);
-                                ControleIntegracaoWriter.Save((int)EnumView.Tipo_Estoque_Depositante, depositanteBox, "", (int)Depositante.BOX_ESTOQUES, (int)TipoIntegracao.ENTRADA, (int)Operacao.INSERT, "Erro: " + ex.Message, "", "");
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, "", (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                             }
                         }
 
@@ -227,7 +226,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 Serilog.Log.Information(ex.StackTrace.ToString());
 
 
-                                ControleIntegracaoWriter.Save((int)EnumView.Tipo_Estoque_Depositante, depositanteBox, "", (int)Depositante.BOX_ESTOQUES, (int)TipoIntegracao.ENTRADA, (int)Operacao.INSERT, "Erro: " + ex.Message, "", "");
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, "", (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                             }
 
                             //disponivel para venda
@@ -273,7 +272,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 Serilog.Log.Information(ex.StackTrace.ToString());
                                 // Unlike the depot failures, this record carries the stock type
                                 // code so the failing item can be identified.
-                                ControleIntegracaoWriter.Save((int)EnumView.Tipo_Estoque_Depositante, depositanteBox, estoquedisponiveis.Codigo, (int)Depositante.BOX_ESTOQUES, (int)TipoIntegracao.ENTRADA, (int)Operacao.INSERT, "Erro: " + ex.Message, "", "");
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoquedisponiveis.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                             }
                         }
                     }

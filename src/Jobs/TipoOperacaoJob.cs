@@ -9,7 +9,6 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
-using GalraRo.MonitorIntegracaoWMS.Codificadores;
 
 namespace GalraRo.MonitorIntegracaoWMS.Jobs
 {
@@ -64,7 +63,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             while (true)
             {
                 var apiResponse = JsonHttpClient.GetAsync<ResponseViewModel<PageMessageViewModel<TipoOperacaoViewModel>>>(
-                    new Uri(Main.EndPoint + "tipoOperacao?token=" + Main.Token.Token + "&AceitaLancamento=true" + "&tpOIntegracao=" + ((int)TipoIntegracaoEntrada.WMS).ToString() + "&atualizadoAPartirDe=" + dataUltimaExecucao.ToString() + "&numeroPagina="+ numeroPagina.ToString() +"&tamanhoPagina=" + tamanhoPagina),
+                    new Uri(Main.EndPoint + "tipoOperacao?token=" + Main.Token.Token + "&AceitaLancamento=true" + "&tpOIntegracao=" + ((int)TpoIntegracao.WmsUtilizaIntegracao).ToString() + "&atualizadoAPartirDe=" + dataUltimaExecucao.ToString() + "&numeroPagina="+ numeroPagina.ToString() +"&tamanhoPagina=" + tamanhoPagina),
                     "application/json").Result;
 
                 // A null response also stops paging but keeps the pages fetched so far. The import
@@ -113,10 +112,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         Log.Error(msg);
                         try {
                             ControleIntegracaoWriter.Save(
-                                (int)TipoIntegracao.TipoOperacao, 
+                                (int)TipoIntegracaoSistema.Wms, 
                                 tipoOperacao.Codigo,
                                 string.Empty, 
-                                (int)TipoIntegracaoMonitor.Entrada, 
+                                (int)OperacaoIntegracaoSistema.CadastroMotivoAcertoEstoque, 
                                 (int)StatusTI.ProcessadoComErroWMS,
                                 0, 
                                 msg,
@@ -151,10 +150,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             var msg = $"Tipo operação: Ocorreu erro ao gravar o tipoOperacao Oid: {tipoOperacao.Oid.ToString()} - Erro: {e.Message}\n{e}";
                             Log.Error(msg);
                             ControleIntegracaoWriter.Save(
-                                (int)TipoIntegracao.TipoOperacao, 
+                                (int)TipoIntegracaoSistema.Wms, 
                                 tipoOperacao.Codigo,
                                 string.Empty, 
-                                (int)TipoIntegracaoMonitor.Entrada, 
+                                (int)OperacaoIntegracaoSistema.CadastroMotivoAcertoEstoque, 
                                 (int)StatusTI.ProcessadoComErroWMS,
                                 0, 
                                 msg,
@@ -203,10 +202,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         if (retorno > 0)
                         {
                             var resultAdd = ControleIntegracaoWriter.Save(
-                                                (int)TipoIntegracao.TipoOperacao,
+                                                (int)TipoIntegracaoSistema.Wms,
                                                 item.MA_CODIGO.ToString(),
                                                 string.Empty,
-                                                (int)TipoIntegracaoMonitor.Entrada,
+                                                (int)OperacaoIntegracaoSistema.CadastroMotivoAcertoEstoque,
                                                 (int)StatusTI.ProcessadoComErroMU,
                                                 0,
                                                 item.DESC_ERRO != null ? item.DESC_ERRO.ToString() : string.Empty,
@@ -269,22 +268,22 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             var tipoOperacaoPai = string.Empty;
             var tipoOperacaoFilha = string.Empty;
             var result = JsonHttpClient.GetAsync<ResponseViewModel<string>>(
-                new Uri(Main.EndPoint + "tipoOperacao/ObterIntegracao?token=" + Main.Token.Token + "&tipoOperacao=" + oidTipoOperacao.ToString() + "&tpOIntegracao=" + ((int)Tipo_OIntegracao.TipoOperacaoSaldoE).ToString()),
+                new Uri(Main.EndPoint + "tipoOperacao/ObterIntegracao?token=" + Main.Token.Token + "&tipoOperacao=" + oidTipoOperacao.ToString() + "&tpOIntegracao=" + ((int)TpoIntegracao.TpoParaEntradaPorTransferencia).ToString()),
                 "application/json").Result;
 
             if (result != null && !result.HasError && !string.IsNullOrEmpty(result.Data))
                 tipoOperacaoPai = result.Data;
 
             result = JsonHttpClient.GetAsync<ResponseViewModel<string>>(
-                new Uri(Main.EndPoint + "tipoOperacao/ObterIntegracao?token=" + Main.Token.Token + "&tipoOperacao=" + oidTipoOperacao.ToString() + "&tpOIntegracao=" + ((int)Tipo_OIntegracao.TipoOperacaoSaldoS).ToString()),
+                new Uri(Main.EndPoint + "tipoOperacao/ObterIntegracao?token=" + Main.Token.Token + "&tipoOperacao=" + oidTipoOperacao.ToString() + "&tpOIntegracao=" + ((int)TpoIntegracao.TpoParaSaidaPorTransferência).ToString()),
                 "application/json").Result;
 
             if (result != null && !result.HasError && !string.IsNullOrEmpty(result.Data))
                 tipoOperacaoFilha = result.Data;
 
-            // A "9" type with a SaldoE link but no SaldoS link counts as an outflow. With neither
-            // link it counts as an inflow. When a SaldoS link is present the result stays empty,
-            // so the record is rejected.
+            // A "9" type with an inbound-transfer link but no outbound-transfer link counts as an
+            // outflow. With neither link it counts as an inflow. When an outbound-transfer link is
+            // present the result stays empty, so the record is rejected.
             if (string.IsNullOrEmpty(tipoOperacaoFilha) && !string.IsNullOrEmpty(tipoOperacaoPai))
                 sinal = "-";
 
