@@ -286,7 +286,7 @@ namespace GalraRo.MonitorIntegracaoWMS
                         // This connection's own session id is excluded, so the query finds only
                         // other sessions. Those sessions carry the same program name against the
                         // same database, which means another copy of this service.
-                        var daConexao = oConexao.ExecuteScalar<int>("SELECT @@SPID");
+                        var spidConexao = oConexao.ExecuteScalar<int>("SELECT @@SPID");
                         string hostname = oConexao.ExecuteScalar<string>
                             (@"SELECT p.hostname
                                   FROM sys.sysprocesses AS p WITH (NOLOCK)
@@ -297,7 +297,7 @@ namespace GalraRo.MonitorIntegracaoWMS
                             {
                                 NomeMonitor = "MonitorIntegracaoWMS",
                                 DbName = dbName,
-                                SpId = daConexao
+                                SpId = spidConexao
                             });
                         // When another copy is found, StartUp returns before signing in or
                         // starting any thread. The process keeps running with no jobs.
@@ -1041,7 +1041,7 @@ namespace GalraRo.MonitorIntegracaoWMS
             }
 
             string parametro = "";
-            var parametroViewModel = JsonHttpClient.GetAsync<ResponseViewModel<ParametrizacaoIntegracaoTerceirosViewModel>>(new Uri(EndPoint + "Configuracao/ObterParametrizacaoIntegracaoTerceiros?token=" + Token.Token + "&oidIntegrador=" + (int)oidIntegrador + "&nomeInterno=" + nomeInterno), "application/json").Result;
+            var parametroViewModel = JsonHttpClient.GetAsync<ResponseViewModel<ParametrizacaoIntegracaoTerceirosViewModel>>(new Uri(EndPoint + "Configuracao/ObterParametrizacaoIntegracaoTerceiros?token=" + Token.Token + "&oidIntegrador=" + oidIntegrador + "&nomeInterno=" + nomeInterno), "application/json").Result;
             if (parametroViewModel.HasError)
             {
                 if (!parametroViewModel.Error.UserMessage.Contains("Nenhum registro encontrado."))

@@ -140,9 +140,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Job
 
                 using (SqlConnection con = new SqlConnection(Main.ConnectionString))
                 {
-                    dynamic resposta;
                     // Blocks until the response arrives, and it runs while the job lock is held.
-                    resposta = JsonHttpClient.PostAsync<object, ResponseViewModel<bool>>(new Uri(Main.EndPoint + "OrcamentoIntegracao/RetirarItemCarga?token=" + Main.Token.Token), objetoEnviar).Result;
+                    dynamic resposta = JsonHttpClient.PostAsync<object, ResponseViewModel<bool>>(new Uri(Main.EndPoint + "OrcamentoIntegracao/RetirarItemCarga?token=" + Main.Token.Token), objetoEnviar).Result;
 
                     if (resposta.HasError)
                     {

@@ -30,9 +30,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 {
                     Processando = true;
 
-                    using (var context = new SqlConnection(Main.ConnectionString))
+                    using (var conexao = new SqlConnection(Main.ConnectionString))
                     {
-                        dynamic acertos = BuscarDadosTI(context);
+                        dynamic acertos = BuscarDadosTI(conexao);
                         // A general parameter of "R" (compared in upper case) sends the product as
                         // ReferenciaProduto; any other value sends it as CodigoProduto.
                         var usarChaveMovimentacao = Main.Parametrizacao.ObterValorParametroGeral("WMS_CHAVE_MOVIMENTACAO").ToUpper() == "R";
@@ -72,12 +72,12 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 if (result.HasError)
                                 {
                                     EnviarControleIntegracao(acerto.AE_PRODUTO, content.OidFilial.ToString(), result.Error.UserMessage, SituacaoIntegracaoSistema.ProcessadoComErro);
-                                    AtualizarTI(context, StatusTI.ProcessadoComErroWMS, StatusTI.NaoProcesadoWMS, result.Error.UserMessage, acerto);
+                                    AtualizarTI(conexao, StatusTI.ProcessadoComErroWMS, StatusTI.NaoProcesadoWMS, result.Error.UserMessage, acerto);
 
                                 }
                                 else
                                 {
-                                    AtualizarTI(context, StatusTI.ProcessadoWMS, StatusTI.NaoProcesadoWMS, null, acerto);
+                                    AtualizarTI(conexao, StatusTI.ProcessadoWMS, StatusTI.NaoProcesadoWMS, null, acerto);
                                 }
                             }
                             catch (Exception exc)
@@ -85,11 +85,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // A missing MU mapping still marks the record as failed, but it is
                                 // not sent to the integration-control log.
                                 if (!exc.Message.Contains("Código MU não encontrado na tabela DE/PARA."))
-                                    EnviarControleIntegracao(acerto.AE_PRODUTO, string.Empty.ToString(), exc.Message, SituacaoIntegracaoSistema.ProcessadoComErro);
+                                    EnviarControleIntegracao(acerto.AE_PRODUTO, string.Empty, exc.Message, SituacaoIntegracaoSistema.ProcessadoComErro);
 
                                 // Failures only move records from not-processed to error status,
                                 // so they are not fetched again on later runs.
-                                AtualizarTI(context, StatusTI.ProcessadoComErroWMS, StatusTI.NaoProcesadoWMS, exc.Message, acerto);
+                                AtualizarTI(conexao, StatusTI.ProcessadoComErroWMS, StatusTI.NaoProcesadoWMS, exc.Message, acerto);
 
                                 Log.Error($"Acerto de estoque. Erro: { exc.Message }");
                                 Log.Information(exc.Data.ToString());

@@ -164,12 +164,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         // sale operations.
                         var tipoEntrega = carga.Itens.Where(p => p.NumeroPedido == pedido.Numero).Select(e => e.TipoEntrega).FirstOrDefault();
 
-                        var serieDocumento = string.Empty;
                         // This reuses the series already stored for this document in this load.
                         // Otherwise it takes the next one after the accumulator. For example, if
                         // the document already has series 1 and 2 in other loads, a new load gets
                         // series 3. In BOX mode that becomes "003".
-                        serieDocumento = ObterNumeroRemessa(codigoDocumento, carga.NumeroCarga, ref numeroRemessaAcumulada).ToString().Trim();
+                        var serieDocumento = ObterNumeroRemessa(codigoDocumento, carga.NumeroCarga, ref numeroRemessaAcumulada).ToString().Trim();
                         
                         if (versaoBoxInovatec)
                             serieDocumento = serieDocumento.Trim().PadLeft(3, '0');
@@ -317,7 +316,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
             // When the parameter is "R", the product code column receives the product reference
             // instead of the product code.
-            var atualizarEndereco = Main.Parametrizacao.ObterValorParametroGeral("WMS_CHAVE_MOVIMENTACAO").ToUpper() == "R";
+            var usarReferenciaProduto = Main.Parametrizacao.ObterValorParametroGeral("WMS_CHAVE_MOVIMENTACAO").ToUpper() == "R";
 
             using (var connection = new SqlConnection(Main.ConnectionString))
             {
@@ -488,7 +487,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                             DPIS_PESO_ITEM = item.Peso * lote.Quantidade,
                                             DPIS_VALOR_ITEM = item.Preco,
                                             DPIS_ICMS_ALIQUOTA = 0,
-                                            DPIS_COD_PRODUTO = atualizarEndereco ? item.ReferenciaProduto.Trim() : item.CodigoProduto,
+                                            DPIS_COD_PRODUTO = usarReferenciaProduto ? item.ReferenciaProduto.Trim() : item.CodigoProduto,
                                             DPIS_LOTE = lote.LoteInterno, /*A cada registro lote adiciona um novo lote*/
                                             DPIS_COD_TIPO_ESTOQUE_ERP = Main.Integracao.GetCodigoParceiro((int)Enums.EntidadeEnum.Deposito, codigoEquivalenteEntidadeTipoDocumento, codigoEquivalente, (int)Enums.EntidadeEnum.TipoEstoque).Substring(0, 2),
                                             DPIS_QTDE = lote.Quantidade,
@@ -540,7 +539,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         DPIS_PESO_ITEM = item.Peso * item.Quantidade,
                                         DPIS_VALOR_ITEM = item.Preco,
                                         DPIS_ICMS_ALIQUOTA = 0,
-                                        DPIS_COD_PRODUTO = atualizarEndereco ? item.ReferenciaProduto.Trim() : item.CodigoProduto,
+                                        DPIS_COD_PRODUTO = usarReferenciaProduto ? item.ReferenciaProduto.Trim() : item.CodigoProduto,
                                         DPIS_COD_TIPO_ESTOQUE_ERP = Main.Integracao.GetCodigoParceiro((int)Enums.EntidadeEnum.Deposito, codigoEquivalenteEntidadeTipoDocumento, codigoEquivalente, (int)Enums.EntidadeEnum.TipoEstoque).Substring(0, 2),
                                         DPIS_QTDE = item.Quantidade,
                                         STATUS = "NP",
@@ -770,8 +769,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                             STATUS IN (@STATUS_PROCESSADO, @STATUS_COM_ERRO)",
                        new
                        {
-                           STATUS_PROCESSADO = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString(),
-                           STATUS_COM_ERRO = Enums.StatusTI.ProcessadoWMS.ToDescriptionString()
+                           STATUS_PROCESSADO = Enums.StatusTI.ProcessadoWMS.ToDescriptionString(),
+                           STATUS_COM_ERRO = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                        }).ToList();
 
                     // Items are joined to their own header by load number, document and series,
@@ -786,8 +785,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                             I.STATUS IN (@STATUS_PROCESSADO, @STATUS_COM_ERRO)",
                       new
                       {
-                          STATUS_PROCESSADO = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString(),
-                          STATUS_COM_ERRO = Enums.StatusTI.ProcessadoWMS.ToDescriptionString()
+                          STATUS_PROCESSADO = Enums.StatusTI.ProcessadoWMS.ToDescriptionString(),
+                          STATUS_COM_ERRO = Enums.StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                       }).ToList();
 
                     foreach (var item in dados)
@@ -939,15 +938,12 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
         public static List<CargaViewModel> ObterCargasAguardandoConferencia()
         {
-            #region Traduzir AFTER SQL
-
             var cargas = new List<CargaViewModel>();
 
             // The date filter starts one month before today's date at midnight, and it is sent
             // only outside BOX mode. For example, a run on 15 March asks for data from 15
             // February.
-            var dtUmMesAntes = DateTime.Now.Date;
-            var dtUmMesAntesExecute = dtUmMesAntes.AddMonths(-1);
+            var dtUmMesAntes = DateTime.Now.Date.AddMonths(-1);
 
             // Only the first page is requested. Anything beyond the "pageSize" setting is left for
             // a later run.
@@ -956,7 +952,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 $"tamanhoPagina={ConfigurationManager.AppSettings["pageSize"]}";
 
             if (!versaoBoxInovatec)
-                endPoint += $"&dataInicial={dtUmMesAntesExecute.ToString("yyyy-MM-dd")}";
+                endPoint += $"&dataInicial={dtUmMesAntes.ToString("yyyy-MM-dd")}";
 
             // The token is masked before the URL is logged.
             Serilog.Log.Information("ConferenciaSaidaJob - " + endPoint.Replace("token=" + Main.Token.Token, "token=***"));
@@ -976,8 +972,6 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             // An error response yields an empty list, even if it also carries entities.
             if (!response.HasError && response.Data?.Entities != null)
                 cargas.AddRange(response.Data.Entities);
-
-            #endregion Traduzir AFTER SQL
 
             return cargas;
 

@@ -208,7 +208,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     DPCE_CHAVE_ACESSO = doc.ChaveNFe ?? string.Empty,
                                     DPCE_MOD_DOC = modeloDoc,
                                     DPCE_COD_DEPOSITO_ERP = versaoBoxInovatec ? null : string.Empty,
-                                    DPCE_COD_DEPOSITANTE_ERP = (string)doc.OidFilial.ToString(),
+                                    DPCE_COD_DEPOSITANTE_ERP = doc.OidFilial.ToString(),
                                     DPCE_REF_DOCUMENTO = doc.Codigo.ToString(),
                                     DPCE_CFOP = doc.CFOP.Trim()
                                 }, transacao);
@@ -315,7 +315,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 DIPIE_CHAVE_ACESSO = nota.ChaveNFe ?? string.Empty,
                 DPIE_COD_TIPO_ESTOQUE_ERP = !string.IsNullOrEmpty(nota.CodigoDeposito?.Trim()) ? nota.CodigoDeposito : Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, nota.OidFilial, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel).Substring(0, 2),
                 DPIE_COD_DEPOSITO_ERP = versaoBoxInovatec ? null : string.Empty,
-                DPIE_COD_DEPOSITANTE_ERP = (string)nota.OidFilial.ToString(),
+                DPIE_COD_DEPOSITANTE_ERP = nota.OidFilial.ToString(),
                 DPIE_REF_DOCUMENTO = item.Id
             }, transacao);
         }

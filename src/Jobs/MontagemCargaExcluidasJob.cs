@@ -136,21 +136,21 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         Log.Error($"x-numeroDocumento={numeroDocumento}");
 
-                        var sqlSelectDocumento = connection.QueryFirstOrDefault(@"SELECT DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO, DPCS_COD_DEPOSITANTE
+                        var documentoSaida = connection.QueryFirstOrDefault(@"SELECT DPCS_NUM_DOCUMENTO, DPCS_SERIE_DOCUMENTO, DPCS_COD_DEPOSITANTE
                 FROM TB_WMSINTERF_DOC_SAIDA 
                 WHERE DPCS_TIPO_DOCUMENTO = 'P' 
                     AND DPCS_REFERENCIA = @DPCS_REFERENCIA
                     AND DPCS_NUM_DOCUMENTO = @DPCS_NUM_DOCUMENTO", new { DPCS_REFERENCIA = montagemCargaExcluida.Carga, DPCS_NUM_DOCUMENTO = numeroDocumento });
 
-                        Log.Error($"x-sqlSelectDocumento - {JsonConvert.SerializeObject(sqlSelectDocumento)}");
+                        Log.Error($"x-sqlSelectDocumento - {JsonConvert.SerializeObject(documentoSaida)}");
 
                         // No output document matches this order and load, so nothing is
                         // written and no ERP log entry is saved for this item. It will be tried
                         // again whenever the API returns it.
-                        if (sqlSelectDocumento != null && !string.IsNullOrWhiteSpace(sqlSelectDocumento.DPCS_NUM_DOCUMENTO))
+                        if (documentoSaida != null && !string.IsNullOrWhiteSpace(documentoSaida.DPCS_NUM_DOCUMENTO))
                         {
-                            var numDoc = sqlSelectDocumento.DPCS_NUM_DOCUMENTO;
-                            var serie = sqlSelectDocumento.DPCS_SERIE_DOCUMENTO;
+                            var numDoc = documentoSaida.DPCS_NUM_DOCUMENTO;
+                            var serie = documentoSaida.DPCS_SERIE_DOCUMENTO;
 
                             if (versaoBoxInovatec)
                             {
@@ -170,7 +170,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                             Log.Error($"x-sqlExcluirCancelamento= SLC_NUM_DOCUMENTO={numDoc} - SLC_REF_DOCUMENTO={montagemCargaExcluida.Carga}");
 
-                            montagemCargaExcluida.OidFilial = (int)Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CancelamentoPedido, sqlSelectDocumento.DPCS_COD_DEPOSITANTE.ToString());
+                            montagemCargaExcluida.OidFilial = (int)Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CancelamentoPedido, documentoSaida.DPCS_COD_DEPOSITANTE.ToString());
 
                             Log.Error($"x-montagemCargaExcluida.OidFilial={montagemCargaExcluida.OidFilial}");
 

@@ -170,9 +170,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             // Without this reset, the next run would continue from the page where the previous run
             // stopped.
             _pagina = 1; // sempre inicia da primeira página
-            var response = new List<FilialEstoqueViewModel>();
+            var dados = new List<FilialEstoqueViewModel>();
 
-            lock (response)
+            lock (dados)
             {
                 var executarNovamente = true;
 
@@ -210,7 +210,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         break;
                     }
 
-                    response.AddRange(respostaRequisicao.Data.Entities);
+                    dados.AddRange(respostaRequisicao.Data.Entities);
                     // Paging continues until the API flags the last page. For example, with
                     // PageCount 3, pages 1, 2 and 3 are requested unless page 3 reports IsLastPage
                     // first.
@@ -222,7 +222,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 }
 
                 Log.Information("ProdutoFilialEstoqueJob.ObterDadosAPI fim");
-                return response;
+                return dados;
             }
         }
 
@@ -296,7 +296,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                                 Log.Information($"ProdutoFilialEstoqueJob - 6");
                                 // Remove caso o produto ou o depósito por ventura tenha mudado
-                                var arrayDelete = new
+                                var produtoExcluir = new
                                 {
                                     PROD_COD_DEPOSITO = produto.CodigoDepositoParceiro,
                                     PROD_COD_DEPOSITANTE = produto.CodigoDepositanteParceiro,
@@ -304,11 +304,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString()
                                 };
                                 Log.Information($"ProdutoFilialEstoqueJob - 7");
-                                Log.Information($"ProdutoFilialEstoqueJob - delete Produto - {JsonConvert.SerializeObject(arrayDelete)}");
+                                Log.Information($"ProdutoFilialEstoqueJob - delete Produto - {JsonConvert.SerializeObject(produtoExcluir)}");
                                 // The delete comes before the insert, so a re-run replaces a
                                 // still-pending row instead of adding a second one for the same
                                 // depositor, deposit and product.
-                                conexao.Execute(sqlDeleteProduto, arrayDelete);
+                                conexao.Execute(sqlDeleteProduto, produtoExcluir);
 
                                 Log.Information($"ProdutoFilialEstoqueJob - 8");
                                 Log.Information("ProdutoFilialEstoqueJob -criadno objeto para gravar");
@@ -317,7 +317,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // 49. For example, a 60-character description is stored as 49
                                 // characters. The shelf life is always sent as 999 and the ABC
                                 // class as "D" for Box or "A" otherwise.
-                                var arrayProduto = new
+                                var registroProduto = new
                                 {
                                     PROD_COD_DEPOSITO = produto.CodigoDepositoParceiro,
                                     PROD_COD_DEPOSITANTE = produto.CodigoDepositanteParceiro,
@@ -339,10 +339,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     PROD_COD_DEPOSITANTE_ERP = parceiroCodigoUC
                                 };
 
-                                Log.Information($"ProdutoFilialEstoqueJob - Gravando: {JsonConvert.SerializeObject(arrayProduto)}");
+                                Log.Information($"ProdutoFilialEstoqueJob - Gravando: {JsonConvert.SerializeObject(registroProduto)}");
 
                                 Log.Information($"ProdutoFilialEstoqueJob - 11");
-                                gravouProduto = conexao.Execute(_sqlInsertProduto, arrayProduto) != 0;
+                                gravouProduto = conexao.Execute(_sqlInsertProduto, registroProduto) != 0;
                                 Log.Information($"ProdutoFilialEstoqueJob - 12");
 
                                 Log.Information($"ProdutoFilialEstoqueJob - gravouProduto: {gravouProduto}");
@@ -367,7 +367,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     // to the product minimum sale quantity, to 1. EMBA_QTDE_UC is
                                     // the inverse of FatorConversaoUnidade3. For example, a factor
                                     // of 4 gives 0.25, and a factor of 0 or less gives 0.
-                                    var arrayUc = new
+                                    var registroUc = new
                                     {
                                         EMBA_COD_DEPOSITO = produto.CodigoDepositoParceiro,
                                         EMBA_COD_DEPOSITANTE = produto.CodigoDepositanteParceiro,
@@ -390,7 +390,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         EMBA_COD_DEPOSITANTE_ERP = produto.Oid.ToString() // Envia o código da filial de estoque para que o WMS possa responder qual foi o erro
                                     };
 
-                                    conexao.Execute(_sqlInsertEmbalagem, arrayUc);
+                                    conexao.Execute(_sqlInsertEmbalagem, registroUc);
 
                                     // Importa as embalagens enviadas juntamente com o produto
                                     foreach (var embalagem in produto.Produto.Embalagens)
@@ -399,7 +399,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         // size and type of 1. The product key is the same as in
                                         // the base row, so the earlier delete removes them all
                                         // together.
-                                        var arrayEmbalagem = new
+                                        var registroEmbalagem = new
                                         {
                                             EMBA_COD_DEPOSITO = produto.CodigoDepositoParceiro,
                                             EMBA_COD_DEPOSITANTE = produto.CodigoDepositanteParceiro,
@@ -422,7 +422,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                             EMBA_COD_DEPOSITANTE_ERP = produto.Oid.ToString() // Envia o código da filial de estoque para que o WMS possa responder qual foi o erro
                                         };
 
-                                        conexao.Execute(_sqlInsertEmbalagem, arrayEmbalagem);
+                                        conexao.Execute(_sqlInsertEmbalagem, registroEmbalagem);
                                     }
                                 }
                             }

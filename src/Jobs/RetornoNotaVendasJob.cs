@@ -184,10 +184,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         // The load is taken from the first item only. An empty item list gives 0,
                         // so the lookup then searches for load "0".
                         int nroCarga = data.Itens.Select(x => x.NumeroCarga).FirstOrDefault();
-                        int NumeroPedido = data.NumeroPedido;
-
-                        string nroPedido;
-                        nroPedido = NumeroPedido.ToString().Trim();
+                        string nroPedido = data.NumeroPedido.ToString().Trim();
 
                         if (versaoBoxInovatec)
                         {

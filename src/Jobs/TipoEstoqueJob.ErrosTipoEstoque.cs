@@ -27,10 +27,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 {
                     try
                     {
-                        var msg = Main.Integracao.GetCodigoMu(
+                        var codigoMu = Main.Integracao.GetCodigoMu(
                             (int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, 
                             erro.COD_ERP + " " + erro.TE_DESCRICAO, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
-                        var codErp = msg.ToString();
+                        var codErp = codigoMu.ToString();
                         // An empty or "0" integration code counts as not found, so the failure is
                         // logged under the record's ERP code instead.
                         if(string.IsNullOrEmpty(codErp) || codErp.Equals("0"))

@@ -23,7 +23,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
             string campoTipoEstoqueDepositanteErp = versaoBoxInovatec ? "COD_ERP" : "TED_COD_DEPOSITANTE_ERP";
 
 
-            using (SqlConnection slqCon = new SqlConnection(Main.ConnectionString))
+            using (SqlConnection conexao = new SqlConnection(Main.ConnectionString))
             {
                 string query = $@"SELECT
                        TED.TED_DEPOSITANTE, TED.{campoTipoEstoqueDepositanteErp} TED_COD_DEPOSITANTE_ERP, TE.TE_DESCRICAO, TED.DESC_ERRO, TED.TED_DEPOSITO, TED.TED_DEPOSITANTE, TED.TED_CODIGO, TED.TED_COD_DEPOSITO_ERP
@@ -34,9 +34,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                 // Rows are fully read before the loop because the same connection is reused for
                 // the UPDATE inside it.
-                var returnReport = slqCon.Query(query).ToList();
+                var erros = conexao.Query(query).ToList();
 
-                foreach (var erro in returnReport)
+                foreach (var erro in erros)
                 {
                     try
                     {
@@ -56,10 +56,9 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             codigoErp = erro.TED_COD_DEPOSITANTE_ERP;
                         }
 
-                        SqlConnection sql = slqCon;
                         // Keying on every identifying column plus STATUS = 'ER' marks only this
                         // row, and only while it is still in error.
-                        sql.Execute($@"UPDATE TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE SET STATUS = 'ME' 
+                        conexao.Execute($@"UPDATE TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE SET STATUS = 'ME' 
                         WHERE STATUS = 'ER' 
                             AND {campoTipoEstoqueDepositanteErp}=@CodDepositanteErp 
                                 AND TED_DEPOSITO =@Deposito 
@@ -68,11 +67,11 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 AND TED_COD_DEPOSITO_ERP =@CodDepositoErp ",
                             new
                             {
-                                CodDepositanteErp = (object)erro.TED_COD_DEPOSITANTE_ERP,
-                                Deposito = (object)erro.TED_DEPOSITO,
-                                Depositante = (object)erro.TED_DEPOSITANTE,
-                                Codigo = (object)erro.TED_CODIGO,
-                                CodDepositoErp = (object)erro.TED_COD_DEPOSITO_ERP
+                                CodDepositanteErp = erro.TED_COD_DEPOSITANTE_ERP,
+                                Deposito = erro.TED_DEPOSITO,
+                                Depositante = erro.TED_DEPOSITANTE,
+                                Codigo = erro.TED_CODIGO,
+                                CodDepositoErp = erro.TED_COD_DEPOSITO_ERP
                             });
 
                         ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, codigoErp, "", (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, erro.DESC_ERRO);

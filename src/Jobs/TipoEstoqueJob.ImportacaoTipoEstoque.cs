@@ -38,28 +38,28 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
 
                         // TOP 1 with descending TEID picks the newest row, and SingleOrDefault
                         // returns null when no row exists for the code.
-                        var verificaSTEid = conn.Query(@"SELECT TOP 1 * from TB_WMSINTERF_TIPO_ESTOQUE a WHERE  A.COD_ERP = @COD_ERP and A.STATUS in ('NP', 'P') order by a.TEID desc",
+                        var registroAtual = conn.Query(@"SELECT TOP 1 * from TB_WMSINTERF_TIPO_ESTOQUE a WHERE  A.COD_ERP = @COD_ERP and A.STATUS in ('NP', 'P') order by a.TEID desc",
                             new { COD_ERP = item.Codigo }).SingleOrDefault();
 
-                        var Permitir = true;
-                        if (verificaSTEid != null)
+                        var inserir = true;
+                        if (registroAtual != null)
                         {
                             // An existing row counts as identical only when its TE_CODIGO equals
                             // this item's position in the combined list, so reordering or adding
                             // input items makes every later entry differ and be replaced.
-                            if (verificaSTEid.TE_DEPOSITO == 1 && verificaSTEid.TE_CODIGO == cnt && verificaSTEid.TE_DESCRICAO == item.Nome && verificaSTEid.COD_ERP == item.Codigo)
+                            if (registroAtual.TE_DEPOSITO == 1 && registroAtual.TE_CODIGO == cnt && registroAtual.TE_DESCRICAO == item.Nome && registroAtual.COD_ERP == item.Codigo)
                             {
-                                Permitir = false;
+                                inserir = false;
                             }
                             else
                             {
                                 // The mismatched row is removed by TEID so that only the row
                                 // inserted next remains for this code.
-                                conn.Execute($@"DELETE FROM TB_WMSINTERF_TIPO_ESTOQUE WHERE TEID={verificaSTEid.TEID}");
+                                conn.Execute($@"DELETE FROM TB_WMSINTERF_TIPO_ESTOQUE WHERE TEID={registroAtual.TEID}");
                             }
                         }
 
-                        if (Permitir)
+                        if (inserir)
                         {
                             conn.Execute(@"INSERT INTO TB_WMSINTERF_TIPO_ESTOQUE (TE_DEPOSITO, TE_CODIGO, TE_DESCRICAO, STATUS, DESC_ERRO, COD_ERP, TE_DEPOSITO_ERP) VALUES (@TE_DEPOSITO, @TE_CODIGO, @TE_DESCRICAO, @STATUS, @DESC_ERRO, @COD_ERP, null)",
                                 new { TE_DEPOSITO = 1, TE_CODIGO = cnt, TE_DESCRICAO = item.Nome, STATUS = "NP", DESC_ERRO = "", COD_ERP = item.Codigo }

@@ -32,7 +32,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                 var depositanteCodigoTedCodigo = 0;
 
                 //disponivel para venda
-                foreach (var estoquedisponiveis in estoquesDisponiveisParaVenda)
+                foreach (var estoqueDisponivel in estoquesDisponiveisParaVenda)
                 {
                     string depositanteBox;
                     int codigoDepositoMu;
@@ -40,14 +40,14 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     {
                         // Both codes must resolve before anything is written for this stock type,
                         // because the partner depositor code goes into every row.
-                        codigoDepositoMu = Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, estoquedisponiveis.DadoAdicionalCompleto, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
+                        codigoDepositoMu = Main.Integracao.GetCodigoMu((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, estoqueDisponivel.DadoAdicionalCompleto, (int)CodigoDadoAdicional.WmsTipoDeEstoqueDisponivel);
                         depositanteBox = Main.Integracao.GetCodigoParceiro((int)TipoDeIntegracao.Filial, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, codigoDepositoMu);
                     }
                     catch (Exception ex)
                     {
                         // A stock type whose codes cannot be resolved is logged and skipped; a
                         // DE/PARA miss is also recorded in integration control by the lookup.
-                        Serilog.Log.Error("Ocorreu erro ao obter o depositante do tipo de estoque: " + estoquedisponiveis.Codigo + " - Erro: " + ex.Message);
+                        Serilog.Log.Error("Ocorreu erro ao obter o depositante do tipo de estoque: " + estoqueDisponivel.Codigo + " - Erro: " + ex.Message);
                         continue;
                     }
 
@@ -60,7 +60,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                         {
                             // Inside this branch versaoBoxInovatec is always true, so this value
                             // is always null here.
-                            depositanteStrCliente = versaoBoxInovatec ? null : estoquedisponiveis.Codigo;
+                            depositanteStrCliente = versaoBoxInovatec ? null : estoqueDisponivel.Codigo;
                             // The counter advances before the comparison below, so an existing row
                             // counts as unchanged only if it holds the same position in the
                             // numbering as in this run.
@@ -68,7 +68,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // TOP 1 ordered by TEDID desc returns the newest pending or processed
                             // row, so SingleOrDefault sees at most one row, or null when none
                             // exists.
-                            var depositanteCliente = conn.Query(@"SELECT TOP 1 * from TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE a WHERE  A.COD_ERP = @COD_ERP and A.STATUS in ('NP', 'P') order by a.TEDID desc", new { COD_ERP = estoquedisponiveis.Codigo }).SingleOrDefault();
+                            var depositanteCliente = conn.Query(@"SELECT TOP 1 * from TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE a WHERE  A.COD_ERP = @COD_ERP and A.STATUS in ('NP', 'P') order by a.TEDID desc", new { COD_ERP = estoqueDisponivel.Codigo }).SingleOrDefault();
 
                             bool inserir = true;
                             if (depositanteCliente != null)
@@ -79,7 +79,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     depositanteCliente.TED_DEPOSITANTE?.ToString() == depositanteBox?.TrimEnd() &&
                                     depositanteCliente.TED_CODIGO == depositanteCodigoTedCodigo &&
                                     depositanteCliente.TED_COD_DEPOSITANTE_ERP?.TrimEnd() == depositanteStrCliente?.TrimEnd() &&
-                                    depositanteCliente.COD_ERP?.TrimEnd() == estoquedisponiveis.Codigo?.TrimEnd())
+                                    depositanteCliente.COD_ERP?.TrimEnd() == estoqueDisponivel.Codigo?.TrimEnd())
                                 {
                                     // An identical row is already there, so nothing is written and
                                     // the counter value is used up without a row.
@@ -106,7 +106,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                 DESC_ERRO = "",
                                                 TED_COD_DEPOSITO_ERP = (versaoBoxInovatec ? null : ""),
                                                 TED_COD_DEPOSITANTE_ERP = depositanteStrCliente,
-                                                COD_ERP = estoquedisponiveis.Codigo
+                                                COD_ERP = estoqueDisponivel.Codigo
                                             });
                             }
                         }
@@ -115,10 +115,10 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // Names the field that carries the load code in the log text; under
                             // Inovatec that is TED_COD_DEPOSITANTE_ERP.
                             var nomeCampoCarga = versaoBoxInovatec ? "TED_COD_DEPOSITANTE_ERP" : "COD_ERP";
-                            Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante (TED_DEPOSITANTE/" + nomeCampoCarga + "): (" + depositanteBox + "/" + estoquedisponiveis.Codigo + ") - Erro:" + ex.Message + "\n" + ex);
+                            Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante (TED_DEPOSITANTE/" + nomeCampoCarga + "): (" + depositanteBox + "/" + estoqueDisponivel.Codigo + ") - Erro:" + ex.Message + "\n" + ex);
                             // Records the failure in the integration control table so the row is
                             // not lost silently.
-                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoquedisponiveis.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoqueDisponivel.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                         }
                     }
 
@@ -236,15 +236,15 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // available stock row is deleted and inserted N times. Each insert
                                 // gets a new TED_CODIGO, and only the last one survives the
                                 // deletes.
-                                var depositanteStrCliente = versaoBoxInovatec ? null : estoquedisponiveis.Codigo;
+                                var depositanteStrCliente = versaoBoxInovatec ? null : estoqueDisponivel.Codigo;
                                 // Same delete rule as for depots, keyed by the available stock
                                 // code.
                                 if (versaoBoxInovatec) //box inovatec
                                     conn.Execute(@"DELETE FROM TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE WHERE COD_ERP = @COD_ERP AND TED_DEPOSITANTE = @TED_DEPOSITANTE AND STATUS = @STATUS",
-                                        new { COD_ERP = estoquedisponiveis.Codigo, TED_DEPOSITANTE = depositanteBox, STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString() });
+                                        new { COD_ERP = estoqueDisponivel.Codigo, TED_DEPOSITANTE = depositanteBox, STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString() });
                                 else //lote1
                                     conn.Execute(@"DELETE FROM TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE WHERE TED_COD_DEPOSITANTE_ERP = @TED_COD_DEPOSITANTE_ERP AND TED_DEPOSITANTE = @TED_DEPOSITANTE AND STATUS = @STATUS",
-                                        new { TED_COD_DEPOSITANTE_ERP = estoquedisponiveis.Codigo, TED_DEPOSITANTE = depositanteBox, STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString() });
+                                        new { TED_COD_DEPOSITANTE_ERP = estoqueDisponivel.Codigo, TED_DEPOSITANTE = depositanteBox, STATUS = StatusTI.NaoProcesadoWMS.ToDescriptionString() });
 
                                 depositanteCodigoTedCodigo++;
                                 conn.Execute(@"INSERT INTO TB_WMSINTERF_TIPO_ESTOQUE_DEPOSITANTE (TED_DEPOSITO, TED_DEPOSITANTE, TED_CODIGO, STATUS, DESC_ERRO, TED_COD_DEPOSITO_ERP, TED_COD_DEPOSITANTE_ERP, COD_ERP) 
@@ -258,7 +258,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                 DESC_ERRO = "",
                                                 TED_COD_DEPOSITO_ERP = (versaoBoxInovatec ? null : ""),
                                                 TED_COD_DEPOSITANTE_ERP = depositanteStrCliente,
-                                                COD_ERP = estoquedisponiveis.Codigo
+                                                COD_ERP = estoqueDisponivel.Codigo
                                             });
                             }
                             catch (Exception ex)
@@ -266,13 +266,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                 // Same log format as the identity branch, so both paths read alike
                                 // in the log.
                                 var nomeCampoCarga = versaoBoxInovatec ? "TED_COD_DEPOSITANTE_ERP" : "COD_ERP";
-                                Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante (TED_DEPOSITANTE/" + nomeCampoCarga + "): (" + depositanteBox + "/" + estoquedisponiveis.Codigo + ") - Erro:" + ex.Message + "\n" + ex);
+                                Serilog.Log.Error("Ocorreu erro ao gravar o tipo de estoque depositante (TED_DEPOSITANTE/" + nomeCampoCarga + "): (" + depositanteBox + "/" + estoqueDisponivel.Codigo + ") - Erro:" + ex.Message + "\n" + ex);
                                 Serilog.Log.Information(ex.Data.ToString());
                                 Serilog.Log.Information(ex.ToString());
                                 Serilog.Log.Information(ex.StackTrace.ToString());
                                 // Unlike the depot failures, this record carries the stock type
                                 // code so the failing item can be identified.
-                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoquedisponiveis.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
+                                ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, depositanteBox, estoqueDisponivel.Codigo, (int)OperacaoIntegracaoSistema.CadastroTipoEstoqueDepositante, (int)SituacaoIntegracaoSistema.ProcessadoComErro, EnumLogTipo.Info, "Erro: " + ex.Message, "", "");
                             }
                         }
                     }

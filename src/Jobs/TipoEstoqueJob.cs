@@ -76,11 +76,8 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                     // are kept only in the backup table.
                                     connection.Execute("truncate table TB_WMSINTERF_TIPO_ESTOQUE");
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
-
-                                    var m = e.Message;
-
                                 }
 
                                 try

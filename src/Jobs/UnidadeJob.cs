@@ -267,13 +267,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                              FROM TB_WMSINTERF_UC
                                              WHERE (STATUS = @STATUS)";
 
-                var listaContratos = conUC.Query(query,
+                var listaUnidades = conUC.Query(query,
                     new
                     {
                         STATUS = StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                     });
 
-                foreach (dynamic unidade in listaContratos)
+                foreach (dynamic unidade in listaUnidades)
                 {
                     ExportarDadosComErrosTabelaIntegracao(unidade, OperacaoIntegracaoSistema.CadastroUnidadeCarga);
                 }
@@ -285,13 +285,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                                         FROM TB_WMSINTERF_UA
                                                         WHERE (STATUS = @STATUS)";
 
-                var listaContratos = conUA.Query(query,
+                var listaUnidades = conUA.Query(query,
                     new
                     {
                         STATUS = StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                     });
 
-                foreach (dynamic unidade in listaContratos)
+                foreach (dynamic unidade in listaUnidades)
                 {
                     ExportarDadosComErrosTabelaIntegracao(unidade, OperacaoIntegracaoSistema.CadastroUnidadeAcondicionamento);
                 }
@@ -303,13 +303,13 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                               FROM TB_WMSINTERF_UNIDADE_MEDIDA
                                               WHERE (STATUS = @STATUS)";
 
-                var listaContratos = conUM.Query(query,
+                var listaUnidades = conUM.Query(query,
                     new
                     {
                         STATUS = StatusTI.ProcessadoComErroWMS.ToDescriptionString()
                     });
 
-                foreach (dynamic unidade in listaContratos)
+                foreach (dynamic unidade in listaUnidades)
                 {
                     ExportarDadosComErrosTabelaIntegracao(unidade, OperacaoIntegracaoSistema.CadastroUnidadeMedida);
                 }
