@@ -331,7 +331,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                     // The existence and error checks below, and the delete, open their own
                     // connections. They run outside this transaction, so a rollback does not undo
                     // the delete.
-                    using (var dbContextTransaction = connection.BeginTransaction())
+                    using (var transacao = connection.BeginTransaction())
                     {
                         try
                         {
@@ -439,7 +439,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                             // The header is written before the items. Items are matched by
                             // document, series and reference, so a header failure aborts the document
                             // before any item is written.
-                            connection.Execute(sqlICapa, novoRegistroCapaDocumento, dbContextTransaction);
+                            connection.Execute(sqlICapa, novoRegistroCapaDocumento, transacao);
 
                             foreach (var item in dado.Itens)
                             {
@@ -499,7 +499,7 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                             DPIS_REF_DOCUMENTO = item.CodigoItem
                                         };
 
-                                        connection.Execute(sqlIItem, novoRegistroItensDocumento, dbContextTransaction);
+                                        connection.Execute(sqlIItem, novoRegistroItensDocumento, transacao);
                                     }
                                 }
                                 else
@@ -550,30 +550,30 @@ namespace GalraRo.MonitorIntegracaoWMS.Jobs
                                         DPIS_REF_DOCUMENTO = item.CodigoItem
                                     };
 
-                                    connection.Execute(sqlIItem, novoRegistroItensDocumento, dbContextTransaction);
+                                    connection.Execute(sqlIItem, novoRegistroItensDocumento, transacao);
                                 }
                             }
 
                             // The commit happens before the success entry in the control log, so
                             // that entry exists only for data that was actually committed.
-                            dbContextTransaction.Commit();
+                            transacao.Commit();
 
                             ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, (int)SituacaoIntegracaoSistema.Enviado, 0, "", "", "");
 
                         }
-                        catch (Exception exdupl)
+                        catch (Exception ex)
                         {
-                            Serilog.Log.Error("Ocorreu erro ao gravar a nota/pedido para conferência de saída : " + dado.ChavePrimariaControleIntegracao.ToString() + " - Erro: " + exdupl.Message);
-                            Serilog.Log.Information(exdupl.Data.ToString());
-                            Serilog.Log.Information(exdupl.ToString());
-                            Serilog.Log.Information(exdupl.StackTrace.ToString());
+                            Serilog.Log.Error("Ocorreu erro ao gravar a nota/pedido para conferência de saída : " + dado.ChavePrimariaControleIntegracao.ToString() + " - Erro: " + ex.Message);
+                            Serilog.Log.Information(ex.Data.ToString());
+                            Serilog.Log.Information(ex.ToString());
+                            Serilog.Log.Information(ex.StackTrace.ToString());
 
-                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, exdupl.Message.Trim(), "", "");
+                            ControleIntegracaoWriter.Save((int)TipoIntegracaoSistema.Wms, dado.ChavePrimariaControleIntegracao.ToString(), string.Empty, codigoEquivalenteEntidadeTipoDocumento, (int)SituacaoIntegracaoSistema.ProcessadoComErro, 0, ex.Message.Trim(), "", "");
 
                             // The rollback runs after the failure has been logged and recorded. An
                             // exception from Save would skip it, and disposing the transaction
                             // would then roll back instead.
-                            dbContextTransaction.Rollback();
+                            transacao.Rollback();
                         }
                     }
                 }
